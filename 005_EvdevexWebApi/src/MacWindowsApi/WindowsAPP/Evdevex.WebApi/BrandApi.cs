@@ -1,0 +1,114 @@
+using System;
+using System.Configuration;
+using System.Management;
+using System.Threading.Tasks;
+
+namespace Evdevex.WenApi
+{
+    public class BrandApiClient
+    {
+        private readonly JsonWebClient _jsonClient;
+
+        public BrandApiClient()
+        {
+            _jsonClient = new JsonWebClient
+            {
+                Credentials = System.Net.CredentialCache.DefaultCredentials,
+                BaseAddress = ConfigurationManager.AppSettings["calssbrand_url"]
+            };
+        }
+
+        public void Insert(Version version, int softId, string softName, string start, string end, string time, string reportType)
+        {
+            Task.Run(() =>
+            {
+                int softCode = Convert.ToInt32($"{version.Major}{version.Minor:D2}{version.Build:D3}");
+                string softNum = version.ToString();
+
+                string getWinOsSql = "select * from {0}";
+                ManagementObjectSearcher getWinOsSear = new ManagementObjectSearcher(string.Format(getWinOsSql, "Win32_OperatingSystem"));
+
+                int osCode = 0;
+                string osNum = string.Empty;
+                foreach (var item in getWinOsSear.Get())
+                {
+                    Version winVersion = new Version(item["Version"].ToString());
+
+                    osCode = Convert.ToInt32($"{winVersion.Major}{winVersion.Minor:D2}{winVersion.Build:D3}");
+                    osNum = item["Caption"].ToString();
+                    break;
+                }
+
+                string mac = string.Empty;
+                string etMac = string.Empty;
+                string wifiMac = string.Empty;
+
+                ManagementObjectSearcher ms = new ManagementObjectSearcher(string.Format(getWinOsSql, "Win32_NetworkAdapter"));
+                foreach (ManagementObject ip in ms.Get())
+                {
+                    if (ip["MACAddress"] != null && !string.IsNullOrWhiteSpace(ip["MACAddress"].ToString()))
+                    {
+                        if (string.IsNullOrEmpty(mac))
+                        {
+                            mac = ip["MACAddress"].ToString();
+                        }
+
+                        if (ip["Description"] != null)
+                        {
+                            if (ip["Description"].ToString().Contains("PCI"))
+                            {
+                                if (string.IsNullOrEmpty(etMac))
+                                {
+                                    etMac = ip["MACAddress"].ToString();
+                                }
+                            }
+                            else if (ip["Description"].ToString().Contains("Wireless"))
+                            {
+                                if (string.IsNullOrEmpty(wifiMac))
+                                {
+                                    wifiMac = ip["MACAddress"].ToString();
+                                }
+                            }
+                        }
+                    }
+                }
+
+                if (string.IsNullOrEmpty(etMac))
+                {
+                    if (!string.IsNullOrEmpty(mac))
+                    {
+                        etMac = mac;
+                    }
+                }
+
+                PostInsert(osCode, osNum,
+                    softCode, softId, softName, softNum, wifiMac, etMac, start, end, time, reportType);
+            });
+        }
+
+        public APIResult<string> PostInsert(int osCode, string osNum, int softCode, int softId,
+            string softName, string softNum, string wifiMac, string wiredMac,
+            string beginTime, string endTime, string runTime, string reportType)
+        {
+            return _jsonClient.PostJson<APIResult<string>>("cloudApi/apiPropagate/info/record/insert", new
+            {
+                osType = 1,
+                osCode,
+                osName = "Windows",
+                osNum,
+                softType = 1,
+                softCode,
+                softId,
+                softName,
+                softNum,
+                mac = wifiMac,
+                wiredMac,
+                beginTime,
+                endTime = endTime,
+                runTime,
+                reportType
+            });
+        }
+
+    }
+}

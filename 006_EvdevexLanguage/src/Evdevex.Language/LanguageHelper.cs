@@ -1,0 +1,102 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows;
+using System.Windows.Threading;
+
+namespace Evdevex.Language
+{
+    public enum LanguegeType
+    {
+        zh, en, ru, es, hi
+    }
+    public class LanguageHelper
+    {
+        private static LanguageHelper _instance;
+
+        public string Language { get; private set; } = LanguegeType.zh.ToString();
+        public Action<string> LanguageChanged;
+        public static LanguageHelper Instance
+        {
+            get
+            {
+                if (_instance is null)
+                {
+                    _instance = new LanguageHelper();
+                }
+                return _instance;
+            }
+        }
+        public void Init()
+        {
+            Language = ((LanguegeType)AutoStart.GetLanguage()).ToString();
+            if (!Object.Equals(Language, LanguegeType.zh.ToString()))
+            {
+
+                SetLanguage(Language);
+            }
+        }
+
+        public void SetLanguage(string language)
+        {
+            if (Application.Current.Dispatcher.CheckAccess())
+            {
+                try
+                {
+                    if (Enum.TryParse(typeof(LanguegeType), language, out var l))
+                    {
+                        AutoStart.SetLanguage((int)((LanguegeType)l));
+                    }
+                    var dict = new ResourceDictionary { Source = new Uri($"pack://application:,,,/Evdevex.Language;component/Language_" + language + ".xaml") };
+                    var sources = Application.Current.Resources.MergedDictionaries;
+                    var langs = (from p in sources where p.Source != null && p.Source.Segments.Length > 0 && p.Source.Segments[(p.Source.Segments.Length) - 1].StartsWith("Language_") select p).ToList();
+                    Language = language;
+                    LanguageChanged?.Invoke(language);
+                    foreach (var lang in langs)
+                    {
+                        sources.Remove(lang);
+                    }
+                    sources.Add(dict);
+                }
+                catch
+                {
+                }
+            }
+            else
+            {
+                Application.Current.Dispatcher.InvokeAsync(() =>
+                {
+                    SetLanguage(language);
+                });
+
+            }
+        }
+
+        public static string GetLanMsg(string key)
+        {
+            if (string.IsNullOrWhiteSpace(key))
+            {
+                return null;
+            }
+            return Application.Current.TryFindResource(key) as string;
+        }
+
+        public static string GetLanguegeName(LanguegeType type)
+        {
+            switch (type)
+            {
+                case LanguegeType.zh:
+                    return "中文简体";
+                case LanguegeType.en:
+                    return "English";
+                case LanguegeType.ru:
+                    return "Русский";
+                case LanguegeType.es:
+                    return "Español";
+                case LanguegeType.hi:
+                    return "हिंदी";
+                default: return null;
+            }
+        }
+    }
+}
