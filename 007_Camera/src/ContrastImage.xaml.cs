@@ -73,6 +73,7 @@ namespace Evdevex.Camera
             SizeChanged += ContrastImage_SizeChanged;
             InitStrokes();
             Loaded += ContrastImage_Loaded;
+            Helper.CaptureHelper.UpdatePhotoThum += UpdateThum;
         }
         private void ContrastImage_Loaded(object sender, RoutedEventArgs e)
         {

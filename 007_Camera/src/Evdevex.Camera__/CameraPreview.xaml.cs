@@ -23,7 +23,6 @@ using Newtonsoft.Json;
 using System.Net.NetworkInformation;
 using Windows.Media.Capture;
 using Windows.Media.Capture.Frames;
-using Evdevex.Camera.Enums;
 using Windows.Storage.Streams;
 using System.Windows.Threading;
 using OpenCvSharp.WpfExtensions;
@@ -1773,7 +1772,7 @@ namespace Evdevex.Camera
                                   System.IO.Directory.CreateDirectory(tempPath);
                               }
                               var photoPath = System.IO.Path.Combine(tempPath, DateTime.Now.ToString("ddHHmmss") + ".jpg");
-                              Mat frameOut = new Mat(frame.Item2, frame.Item3, MatType.CV_8UC4, frame.Item1);
+                              Mat frameOut = Mat.FromPixelData(frame.Item2, frame.Item3, MatType.CV_8UC4, frame.Item1);
                               if (this.Helper.IsEvdevexDevice())
                               {
                                   this.Helper.GetXmlTrapezoidal((int)w, (int)h, out Mat trapezoidalMat, out float clipWidth, out float clipHeigh);
@@ -1863,7 +1862,7 @@ namespace Evdevex.Camera
             }
             _ = Task.Run(() =>
              {
-                 var mat = new Mat(frame.Item2, frame.Item3, MatType.CV_8UC4, frame.Item1);
+                 var mat = Mat.FromPixelData(frame.Item2, frame.Item3, MatType.CV_8UC4, frame.Item1);
                  try
                  {
                      if (this.Helper.IsEvdevexDevice())
@@ -1939,7 +1938,7 @@ namespace Evdevex.Camera
             }
             _ = Task.Run(() =>
             {
-                var mat = new Mat(frame.Item2, frame.Item3, MatType.CV_8UC4, frame.Item1);
+                var mat = Mat.FromPixelData(frame.Item2, frame.Item3, MatType.CV_8UC4, frame.Item1);
                 try
                 {
                     if (this.Helper.IsEvdevexDevice())

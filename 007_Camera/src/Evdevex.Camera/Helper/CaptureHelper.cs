@@ -22,7 +22,22 @@ using Windows.Storage.Streams;
 
 namespace Evdevex.Camera.Helper;
 
-internal class CaptureHelper {
+public class CaptureHelper {
+  /// <summary>
+  /// 画面状态：0 读取器开始出帧，1 帧到达，2 读取器重启后帧恢复，-1 采集失败
+  /// </summary>
+  public static event Action<int> OnFrameSourceState;
+
+  /// <summary>
+  /// 当前使用的摄像头改变
+  /// </summary>
+  public static event Action CurrentDeviceChanged;
+
+  /// <summary>
+  /// 刷新照片缩略图（由持有缩略图的控件设置）
+  /// </summary>
+  public static Action UpdatePhotoThum;
+
   MediaCapture PreviewCapture = new();
   readonly Image FrameSource;
   bool isStopRender;
@@ -60,6 +75,7 @@ internal class CaptureHelper {
         StreamingCaptureMode = StreamingCaptureMode.Video
       };
       await Capture.InitializeAsync(mediaInitSettings);
+      CurrentDeviceChanged?.Invoke();
 
       return true;
     } catch (Exception ex) {
@@ -297,9 +313,11 @@ internal class CaptureHelper {
         }
       } catch (Exception e) {
         LogHelper.Write(e);
+        OnFrameSourceState?.Invoke(-1);
       }
     } catch (Exception e) {
       LogHelper.Write(e.Message);
+      OnFrameSourceState?.Invoke(-1);
     }
   }
 
@@ -310,6 +328,7 @@ internal class CaptureHelper {
     Reader = sender;
     if (Reader == null) return;
 
+    OnFrameSourceState?.Invoke(isStopRender ? 2 : 0);
     isStopRender = false;
     sender.FrameArrived -= Reader_FrameArrived;
     sender.FrameArrived += FrameReader_FrameArrived;
@@ -329,6 +348,7 @@ internal class CaptureHelper {
       }
     }
 
+    OnFrameSourceState?.Invoke(1);
     if (StaticApp.Instance.IsBreaker) return;
 
     if (IsLock || IsFraming) return;
@@ -351,9 +371,9 @@ internal class CaptureHelper {
 
             var unmanagedPointer = Marshal.AllocHGlobal(FrameData.Length);
             if (frameReference.Format.Subtype.ToUpper().Equals("NV12")) {
-              FrameNV12 = new Mat((int)(FrameHeight * 3 / 2f), FrameWidth, MatType.CV_8U, unmanagedPointer);
+              FrameNV12 = Mat.FromPixelData((int)(FrameHeight * 3 / 2f), FrameWidth, MatType.CV_8U, unmanagedPointer);
             } else if (frameReference.Format.Subtype.ToUpper().Equals("YUY2")) {
-              FrameNV12 = new Mat((int)(FrameHeight), FrameWidth, MatType.CV_8UC2, unmanagedPointer);
+              FrameNV12 = Mat.FromPixelData((int)(FrameHeight), FrameWidth, MatType.CV_8UC2, unmanagedPointer);
             }
             FrameReSize = new Mat();
             FrameBgr = new();
@@ -377,6 +397,7 @@ internal class CaptureHelper {
         }
       }
     } catch (Exception) {
+      OnFrameSourceState?.Invoke(-1);
     }
   }
 
