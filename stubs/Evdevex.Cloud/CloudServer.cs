@@ -1,6 +1,7 @@
 // Stand-in for the maker's cloud service, which cannot be had here. It answers the endpoints that
 // Evdevex.WebApi calls, on 127.0.0.1 only: usage records (BrandApiClient.PostInsert) and file
-// uploads (ShareAPI), whose stored files it then serves.
+// uploads (ShareAPI), whose stored files it then serves. It also stands in for Baidu's general text
+// recognition (token and general_basic), recognising for real with Debian's tesseract-ocr.
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -13,6 +14,7 @@ namespace Evdevex.Cloud
         private static readonly string[] RequiredRecordFields = { "softId", "softName", "softNum", "beginTime", "reportType" };
         private readonly HttpListener listener = new HttpListener();
         private readonly string filesDir;
+        private readonly HashSet<string> ocrTokens = new HashSet<string>();
 
         /// <summary>
         /// 收到的使用记录
@@ -20,6 +22,12 @@ namespace Evdevex.Cloud
         public List<JsonObject> Records { get; } = new List<JsonObject>();
 
         public string BaseUrl { get; }
+
+        /// <summary>
+        /// 文字识别接受的 API Key 与 Secret Key
+        /// </summary>
+        public string OcrApiKey { get; set; }
+        public string OcrSecretKey { get; set; }
 
         public CloudServer(int port, string dataDir)
         {
@@ -58,6 +66,14 @@ namespace Evdevex.Cloud
                 else if (request.HttpMethod == "POST" && path == "backstage/campus/induction/fileUpload")
                 {
                     WriteJson(response, Upload(request));
+                }
+                else if (path == "oauth/2.0/token")
+                {
+                    WriteJson(response, OcrToken(request.QueryString["client_id"], request.QueryString["client_secret"]));
+                }
+                else if (request.HttpMethod == "POST" && path == "rest/2.0/ocr/v1/general_basic")
+                {
+                    WriteJson(response, Recognize(request.QueryString["access_token"], ReadBody(request)));
                 }
                 else if (request.HttpMethod == "GET" && path.StartsWith("files/"))
                 {
@@ -105,6 +121,66 @@ namespace Evdevex.Cloud
             var name = Guid.NewGuid().ToString("N") + Path.GetExtension(file.Value.FileName);
             File.WriteAllBytes(Path.Combine(filesDir, name), file.Value.Content);
             return Result(1, null, BaseUrl + "files/" + name);
+        }
+
+        private JsonObject OcrToken(string apiKey, string secretKey)
+        {
+            if (string.IsNullOrEmpty(OcrApiKey) || apiKey != OcrApiKey)
+            {
+                return new JsonObject { ["error"] = "invalid_client", ["error_description"] = "unknown client id" };
+            }
+            if (secretKey != OcrSecretKey)
+            {
+                return new JsonObject { ["error"] = "invalid_client", ["error_description"] = "Client authentication failed" };
+            }
+            var token = Guid.NewGuid().ToString("N");
+            lock (ocrTokens)
+            {
+                ocrTokens.Add(token);
+            }
+            return new JsonObject { ["access_token"] = token, ["expires_in"] = 2592000 };
+        }
+
+        private JsonObject Recognize(string token, byte[] body)
+        {
+            lock (ocrTokens)
+            {
+                if (token == null || !ocrTokens.Contains(token))
+                {
+                    return new JsonObject { ["error_code"] = 110, ["error_msg"] = "Access token invalid or no longer valid" };
+                }
+            }
+            var image = System.Web.HttpUtility.ParseQueryString(Encoding.UTF8.GetString(body))["image"];
+            if (string.IsNullOrEmpty(image))
+            {
+                return new JsonObject { ["error_code"] = 216101, ["error_msg"] = "param image not exist" };
+            }
+            var file = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllBytes(file, Convert.FromBase64String(image));
+                var tesseract = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("tesseract", $"\"{file}\" stdout -l chi_sim+eng")
+                {
+                    RedirectStandardOutput = true,
+                    RedirectStandardError = true
+                });
+                var text = tesseract.StandardOutput.ReadToEnd();
+                tesseract.WaitForExit();
+                if (tesseract.ExitCode != 0)
+                {
+                    return new JsonObject { ["error_code"] = 216201, ["error_msg"] = "image format error" };
+                }
+                var words = new JsonArray();
+                foreach (var line in text.Split('\n').Select(x => x.Trim()).Where(x => x.Length > 0))
+                {
+                    words.Add(new JsonObject { ["words"] = line });
+                }
+                return new JsonObject { ["words_result"] = words, ["words_result_num"] = words.Count };
+            }
+            finally
+            {
+                File.Delete(file);
+            }
         }
 
         private static void ServeFile(HttpListenerResponse response, string path)

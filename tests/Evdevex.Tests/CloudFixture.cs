@@ -16,9 +16,14 @@ namespace Evdevex.Tests
         private static CloudServer StartServer()
         {
             var server = new CloudServer(FreePort(), Path.Combine(Path.GetTempPath(), "evdevex-cloud-" + Guid.NewGuid().ToString("N")));
+            server.OcrApiKey = "test-api-key";
+            server.OcrSecretKey = "test-secret-key";
             server.Start();
             SetAppSetting("calssbrand_url", server.BaseUrl);
             SetAppSetting("api_url", server.BaseUrl);
+            SetAppSetting("baidu_ocr_url", server.BaseUrl);
+            SetAppSetting("baidu_ocr_api_key", server.OcrApiKey);
+            SetAppSetting("baidu_ocr_secret_key", server.OcrSecretKey);
             return server;
         }
 
