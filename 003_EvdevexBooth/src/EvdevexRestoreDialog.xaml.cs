@@ -245,7 +245,7 @@ public partial class EvdevexRestoreDialog : Window, INotifyPropertyChanged
                         var language = ConfigurationManager.AppSettings["language"];
                         var config_url = ConfigurationManager.AppSettings["version_url_" + language];
 
-                        var check = await EvdevexUpdateDialog.CheckUpdateVersion("Visualizer", config_url, forceLanguageIndex: -1, false);
+                        var check = await EvdevexUpdateDialog.CheckUpdateVersion("Visualizer", config_url, version: -1, false);
 
                         result = !check;
                     }
@@ -380,7 +380,7 @@ public partial class EvdevexRestoreDialog : Window, INotifyPropertyChanged
                     var language = ConfigurationManager.AppSettings["language"];
                     var config_url = ConfigurationManager.AppSettings["version_url_" + language];
 
-                    var check = await EvdevexUpdateDialog.UpdateVersion("Visualizer", config_url, forceLanguageIndex: -1, (progress) =>
+                    var check = await EvdevexUpdateDialog.UpdateVersion("Visualizer", config_url, version: -1, (progress) =>
                     {
                         item.Progress = progress;
                     });

@@ -1,7 +1,8 @@
 // Stand-in for the maker's cloud service, which cannot be had here. It answers the endpoints that
 // Evdevex.WebApi calls, on 127.0.0.1 only: usage records (BrandApiClient.PostInsert) and file
 // uploads (ShareAPI), whose stored files it then serves. It also stands in for Baidu's general text
-// recognition (token and general_basic), recognising for real with Debian's tesseract-ocr.
+// recognition (token and general_basic), recognising for real with Debian's tesseract-ocr, and answers
+// the Booth's version check and PPT helper download from the files in its update/ and ppthelper/ folders.
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -14,6 +15,8 @@ namespace Evdevex.Cloud
         private static readonly string[] RequiredRecordFields = { "softId", "softName", "softNum", "beginTime", "reportType" };
         private readonly HttpListener listener = new HttpListener();
         private readonly string filesDir;
+        private readonly string updateDir;
+        private readonly string pptHelperDir;
         private readonly HashSet<string> ocrTokens = new HashSet<string>();
 
         /// <summary>
@@ -33,7 +36,11 @@ namespace Evdevex.Cloud
         {
             BaseUrl = $"http://127.0.0.1:{port}/";
             filesDir = Path.Combine(dataDir, "files");
+            updateDir = Path.Combine(dataDir, "update");
+            pptHelperDir = Path.Combine(dataDir, "ppthelper");
             Directory.CreateDirectory(filesDir);
+            Directory.CreateDirectory(updateDir);
+            Directory.CreateDirectory(pptHelperDir);
             listener.Prefixes.Add(BaseUrl);
         }
 
@@ -75,9 +82,25 @@ namespace Evdevex.Cloud
                 {
                     WriteJson(response, Recognize(request.QueryString["access_token"], ReadBody(request)));
                 }
+                else if (request.HttpMethod == "GET" && path == "version/check")
+                {
+                    WriteJson(response, CheckVersion(request.QueryString["version"]));
+                }
+                else if (request.HttpMethod == "GET" && path == "ppthelper/info")
+                {
+                    WriteJson(response, PptHelperInfo());
+                }
                 else if (request.HttpMethod == "GET" && path.StartsWith("files/"))
                 {
                     ServeFile(response, Path.Combine(filesDir, Path.GetFileName(path)));
+                }
+                else if (request.HttpMethod == "GET" && path.StartsWith("update/"))
+                {
+                    ServeFile(response, Path.Combine(updateDir, Path.GetFileName(path)));
+                }
+                else if (request.HttpMethod == "GET" && path.StartsWith("ppthelper/"))
+                {
+                    ServeFile(response, Path.Combine(pptHelperDir, Path.GetFileName(path)));
                 }
                 else
                 {
@@ -121,6 +144,55 @@ namespace Evdevex.Cloud
             var name = Guid.NewGuid().ToString("N") + Path.GetExtension(file.Value.FileName);
             File.WriteAllBytes(Path.Combine(filesDir, name), file.Value.Content);
             return Result(1, null, BaseUrl + "files/" + name);
+        }
+
+        /// <summary>
+        /// 更新包命名为 版本号.zip（如 1.2.0.zip），说明可放在同名 .txt 中；比请求的版本（如 101003）新则给出下载地址
+        /// </summary>
+        private JsonObject CheckVersion(string current)
+        {
+            int.TryParse(current, out int currentCode);
+            var newest = Directory.GetFiles(updateDir, "*.zip")
+                .Select(x => (File: x, Version: Version.TryParse(Path.GetFileNameWithoutExtension(x), out var v) ? v : null))
+                .Where(x => x.Version != null && VersionCode(x.Version) > currentCode)
+                .OrderByDescending(x => x.Version)
+                .FirstOrDefault();
+            if (newest.File == null)
+            {
+                return new JsonObject { ["data"] = new JsonObject() };
+            }
+            var notes = Path.ChangeExtension(newest.File, ".txt");
+            return new JsonObject
+            {
+                ["data"] = new JsonObject
+                {
+                    ["downloadUrl"] = BaseUrl + "update/" + Path.GetFileName(newest.File),
+                    ["versionName"] = newest.Version.ToString(),
+                    ["description"] = File.Exists(notes) ? File.ReadAllText(notes) : ""
+                }
+            };
+        }
+
+        private static int VersionCode(Version version)
+        {
+            return version.Major * 100000 + version.Minor * 1000 + Math.Max(version.Build, 0);
+        }
+
+        private JsonObject PptHelperInfo()
+        {
+            var file = Directory.GetFiles(pptHelperDir).FirstOrDefault();
+            if (file == null)
+            {
+                return new JsonObject { ["data"] = new JsonObject() };
+            }
+            return new JsonObject
+            {
+                ["data"] = new JsonObject
+                {
+                    ["downloadUrl"] = BaseUrl + "ppthelper/" + Path.GetFileName(file),
+                    ["fileName"] = Path.GetFileName(file)
+                }
+            };
         }
 
         private JsonObject OcrToken(string apiKey, string secretKey)

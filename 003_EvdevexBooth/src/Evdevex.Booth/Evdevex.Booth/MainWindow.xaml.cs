@@ -2,13 +2,10 @@ using Evdevex.Booth.Tools;
 using Evdevex.Booth.ViewModels;
 using Evdevex.Camera;
 using Evdevex.Controls;
-using Evdevex.Controls.Converters;
 using Evdevex.Core;
 using Evdevex.Helper;
 using Evdevex.Language;
 using Evdevex.OCR;
-using Evdevex.WebApi;
-using Evdevex.WebApi.Models;
 using Microsoft.Win32;
 using ServiceStack.Text;
 using System;
@@ -84,8 +81,19 @@ namespace Evdevex.Booth
            });
         }
 
+        protected override void OnSourceInitialized(EventArgs e)
+        {
+            base.OnSourceInitialized(e);
+            HwndSource.FromHwnd(new WindowInteropHelper(this).Handle).AddHook(WndProc);
+        }
+
         private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wparam, IntPtr lparam, ref bool handled)
         {
+            if (msg == NativeMethods.WM_COPYDATA) // 展台按键与无线摄像头的消息
+            {
+                ListenBtnMsg(System.Runtime.InteropServices.Marshal.PtrToStructure<COPYDATASTRUCT>(lparam).lpData);
+                handled = true;
+            }
             if (msg == 537) // 侦听到 USB插拔消息
             {
                 var fqparam = wparam.ToInt32();
@@ -685,7 +693,7 @@ namespace Evdevex.Booth
             var list = new List<Tuple<string, string>>();
             foreach (LanguegeType type in Enum.GetValues(typeof(LanguegeType)))
             {
-                list.Add(new Tuple<string, string>(type.ToString(), type.GetLanguegeName()));
+                list.Add(new Tuple<string, string>(type.ToString(), LanguageHelper.GetLanguegeName(type)));
             }
             listBox.ItemsSource = list;
 

@@ -515,7 +515,7 @@ namespace Evdevex.Booth.ViewModels
                 case 2:
                     Application.Current.Dispatcher.InvokeAsync(() =>
                     {
-                        EvdevexRestoreDialog.TryUpdateEvdevexRestoreDialog();
+                        EvdevexRestoreDialog.TryUpdateEvdevexRestoreDialog(false);
                     });
                     renderState = -1;
                     break;
@@ -1530,7 +1530,7 @@ namespace Evdevex.Booth.ViewModels
                             var fileUp = new WebUploadFile(Path.GetFileName(tmp), File.Open(tmp, FileMode.Open, FileAccess.Read), "file");
 
 
-                            var i = new ShareAPI().UploadCourseware("win_booth", fileUp);
+                            var i = new ShareAPI().UploadCourseware("win_booth", new[] { fileUp });
                             if (i != null && !string.IsNullOrEmpty(i.Data))
                             {
                                 QRCodeImg = QRCodeHelper.GetQRCode(i.Data);

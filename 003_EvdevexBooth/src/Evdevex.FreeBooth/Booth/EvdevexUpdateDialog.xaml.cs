@@ -1,5 +1,6 @@
 using System.Configuration;
 using System.Diagnostics;
+using System.IO;
 using System.IO.Compression;
 using System.Net;
 using System.Security.Cryptography;

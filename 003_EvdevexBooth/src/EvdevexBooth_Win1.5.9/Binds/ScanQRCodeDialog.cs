@@ -1,6 +1,4 @@
 using Evdevex.Camera.Models;
-using Evdevex.Core.ScanQR;
-using Evdevex.Core.Services;
 using Evdevex.Helper;
 using Evdevex.Language;
 using ServiceStack.Text;

@@ -17,6 +17,7 @@ namespace Evdevex.Booth
         {
             this.InitializeComponent();
             this.DataContext = new WlanVM { Dialog = this };
+            Loaded += (s, e) => ((WlanVM)DataContext).ExecuteLoaded.Execute(null);
         }
 
         private void Button_Click(object sender, RoutedEventArgs e)
