@@ -48,13 +48,13 @@ namespace Evdevex.Booth.ViewModels
 
         public void Execute(object parameter)
         {
-            if (parameter is T value || parameter == null)
+            if (parameter is T value)
             {
-                _execute?.Invoke(parameter is T t ? t : default);
+                _execute?.Invoke(value);
             }
             else
             {
-                _execute?.Invoke((T)Convert.ChangeType(parameter, Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T)));
+                _execute?.Invoke(parameter == null ? default : (T)Convert.ChangeType(parameter, typeof(T)));
             }
         }
     }
