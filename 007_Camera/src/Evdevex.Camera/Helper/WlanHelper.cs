@@ -45,7 +45,7 @@ namespace Evdevex.Camera.Helper
         {
             try
             {
-                return NativeWifi.EnumerateProfileNames(item.Interfaces).Contains(string.IsNullOrEmpty(item.FileName) ? item.SsidName : item.FileName);
+                return NativeWifi.EnumerateProfileNames(item.Interfaces).Contains(ProfileName(item));
             }
             catch (Exception ex)
             {
@@ -61,7 +61,7 @@ namespace Evdevex.Camera.Helper
         {
             try
             {
-                if (!HasProfile(item) || !NativeWifi.ConnectNetwork(item.Interfaces, string.IsNullOrEmpty(item.FileName) ? item.SsidName : item.FileName, item.BssType))
+                if (!HasProfile(item) || !NativeWifi.ConnectNetwork(item.Interfaces, ProfileName(item), item.BssType))
                 {
                     return false;
                 }
@@ -92,6 +92,14 @@ namespace Evdevex.Camera.Helper
                 LogHelper.Write(ex);
                 return false;
             }
+        }
+
+        /// <summary>
+        /// 网络的配置文件名：未记录时与 SSID 同名
+        /// </summary>
+        private static string ProfileName(WlanItem item)
+        {
+            return string.IsNullOrEmpty(item.FileName) ? item.SsidName : item.FileName;
         }
 
         private static List<WlanItem> GetBoothNetworks(bool connectedOnly)
