@@ -8,14 +8,14 @@ namespace Evdevex.Helper
     public static class LogHelper
     {
         private static readonly object locker = new object();
+        private static readonly string logPath = Path.Combine(Path.GetDirectoryName(INIManager.CurrentProcessIniPath()), "evdevexBooth.log");
 
         public static void Write(string message)
         {
             lock (locker)
             {
-                var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Evdevex", "EvdevexBooth", "evdevexBooth.log");
-                Directory.CreateDirectory(Path.GetDirectoryName(path));
-                File.AppendAllText(path, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {message}{Environment.NewLine}");
+                Directory.CreateDirectory(Path.GetDirectoryName(logPath));
+                File.AppendAllText(logPath, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {message}{Environment.NewLine}");
             }
         }
 
