@@ -46,11 +46,9 @@ namespace Evdevex.Camera.Helper
             }
 
             // 角点排序：左上、右上、右下、左下
-            var corners = new Point2f[4];
-            corners[0] = document.OrderBy(p => p.X + p.Y).First();
-            corners[2] = document.OrderBy(p => p.X + p.Y).Last();
-            corners[1] = document.OrderBy(p => p.Y - p.X).First();
-            corners[3] = document.OrderBy(p => p.Y - p.X).Last();
+            var bySum = document.OrderBy(p => p.X + p.Y).ToArray();
+            var byDifference = document.OrderBy(p => p.Y - p.X).ToArray();
+            var corners = new Point2f[] { bySum[0], byDifference[0], bySum[3], byDifference[3] };
             var width = (float)Math.Max(corners[0].DistanceTo(corners[1]), corners[3].DistanceTo(corners[2]));
             var height = (float)Math.Max(corners[0].DistanceTo(corners[3]), corners[1].DistanceTo(corners[2]));
             var target = new[] { new Point2f(0, 0), new Point2f(width - 1, 0), new Point2f(width - 1, height - 1), new Point2f(0, height - 1) };
