@@ -1601,6 +1601,7 @@ namespace Evdevex.Camera
                     this.Helper.Capture.VideoDeviceController.Hue.TrySetValue(CameraSetting.ColorTemperature);
                     break;
                 case "Constrast":
+                case "Contrast":
                     this.Helper.Capture.VideoDeviceController.Contrast.TrySetValue(CameraSetting.Contrast);
                     break;
                 case "FocusDistance":

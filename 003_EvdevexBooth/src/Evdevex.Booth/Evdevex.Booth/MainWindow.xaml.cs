@@ -2,6 +2,7 @@ using Evdevex.Booth.Tools;
 using Evdevex.Booth.ViewModels;
 using Evdevex.Camera;
 using Evdevex.Controls;
+using Evdevex.Controls.Converters;
 using Evdevex.Core;
 using Evdevex.Helper;
 using Evdevex.Language;
@@ -214,6 +215,16 @@ namespace Evdevex.Booth
         private void RightBar2_MouseDown(object sender, MouseButtonEventArgs e)
         {
             e.Handled = true;
+        }
+
+        private void BtnContrast_Checked(object sender, RoutedEventArgs e)
+        {
+            (DataContext as MainWindowViewModel)?.ExecuteContrast.Execute(null);
+        }
+
+        private void BtnContrast_Unchecked(object sender, RoutedEventArgs e)
+        {
+            (DataContext as MainWindowViewModel)?.ExecuteUnContrast.Execute(null);
         }
 
         private void BtnSaveImage_Checked(object sender, RoutedEventArgs e)
