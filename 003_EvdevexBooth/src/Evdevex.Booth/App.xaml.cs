@@ -103,7 +103,7 @@ namespace Evdevex.Booth
         {
             BWirelessHelper.Dispose();
 
-            ReportUser();
+            Task.WaitAny(new[] { ReportUser() }, 5000);
             System.Diagnostics.Process.GetCurrentProcess().Kill();
         }
 
@@ -117,14 +117,14 @@ namespace Evdevex.Booth
             }
         }
 
-        private void ReportUser()
+        private Task ReportUser()
         {
             var endTime = DateTime.Now;
             var minute = (int)(endTime - StartUpTime).TotalMinutes;
             var startStr = StartUpTime.ToString("yyyy-MM-dd HH:mm:ss");
             var endStr = endTime.ToString("yyyy-MM-dd HH:mm:ss");
             var brandApiClient = new BrandApiClient();
-            brandApiClient.Insert(System.Windows.Application.ResourceAssembly.GetName().Version,
+            return brandApiClient.Insert(System.Windows.Application.ResourceAssembly.GetName().Version,
                 3, "示例展台", startStr, endStr, minute.ToString(), "上报");
         }
         #endregion

@@ -15,7 +15,7 @@ namespace Evdevex.Booth
             ((Button)buttons.Children[0]).Content = cancelText ?? "取消";
             ((Button)buttons.Children[1]).Content = okText ?? "确定";
             dialog.Content = null;
-            var panel = new StackPanel { Margin = new Thickness(24), MinWidth = 320 };
+            var panel = new StackPanel { Margin = new Thickness(24), MinWidth = 320, Background = System.Windows.Media.Brushes.White };
             if (!string.IsNullOrEmpty(title))
             {
                 panel.Children.Add(new TextBlock { Text = title, FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 12) });

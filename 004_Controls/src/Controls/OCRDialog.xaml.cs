@@ -65,7 +65,7 @@ namespace Evdevex.OCR
         private async void MainWindow_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             await Task.Delay(50);
-            if (!grid.IsMouseOver)
+            if (!grid.IsMouseOver || c2.Width.Value == 0)
             {
                 this.r1.Height = new GridLength(this.ActualHeight * 0.2);
                 this.c1.Width = new GridLength(this.ActualWidth * 0.3);

@@ -2132,6 +2132,7 @@ namespace Evdevex.Camera
 
         public void SetFrameByWireless(string msg)
         {
+            CaptureHelper.ReportFrameArrived();
             if (this.IsLocked)
                 return;
             try

@@ -35,6 +35,7 @@ public class ElecCanvas : InkCanvas
     public ElecCanvas()
     {
         EditingMode = InkCanvasEditingMode.None;
+        DefaultDrawingAttributes.Color = Colors.Red; // ColorRadio 默认选中的颜色
         renderer = new ElecRenderer(this);
         DynamicRenderer = renderer;
         CanvasManager.Elecs.Add(this);

@@ -120,7 +120,7 @@ namespace Evdevex.Booth
         private void Close_Click(object sender, RoutedEventArgs e)
         {
             Close();
-            Environment.Exit(0);
+            Application.Current.Shutdown();
         }
 
         private void SwitchLeftRightToolPositionClick(object sender, RoutedEventArgs e)
@@ -357,13 +357,15 @@ namespace Evdevex.Booth
                     mainWindow.OnScale(-0.05);
                     break;
                 case "lightUp":
-                    if (Camera.Brightness > Camera.MaxBrightness - 1) break;
-                    Camera.Brightness++;
+                    if (Camera.CameraSetting == null || Camera.CameraSetting.Brightness > Camera.CameraSetting.MaxBrightness - 1) break;
+                    Camera.CameraSetting.Brightness++;
+                    Camera.ChangeConstraints("Brightness");
                     break;
                 case "lightDown":
-                    if (Camera.Brightness < Camera.MinBrightness + 1)
+                    if (Camera.CameraSetting == null || Camera.CameraSetting.Brightness < Camera.CameraSetting.MinBrightness + 1)
                         break;
-                    Camera.Brightness--;
+                    Camera.CameraSetting.Brightness--;
+                    Camera.ChangeConstraints("Brightness");
                     break;
                 case "focus":
                     Dispatcher.InvokeAsync(() =>

@@ -560,7 +560,7 @@ namespace Evdevex.Booth.ViewModels
             var eraserSize = INIManager.ReadIniData("Board", "EraserWidth", string.Empty, iniPath);
             var lineSize = new Size(76.8, 115.2);
 
-            if (int.TryParse(eraserSize, out int width))
+            if (double.TryParse(eraserSize, out double width))
             {
                 var ratio = 64.0 / 96;
                 EraserWidth = width;
@@ -2054,7 +2054,7 @@ namespace Evdevex.Booth.ViewModels
                     }
                 });
             }
-            var ipa = "new-version.example";
+            var ipa = new Uri(ConfigurationManager.AppSettings["version_url_" + ConfigurationManager.AppSettings["language"]]).Host;
             bool result = false;
             try
             {
@@ -2185,7 +2185,7 @@ namespace Evdevex.Booth.ViewModels
 
         private bool CheckHasNet()
         {
-            var ipa = "new-version.example";
+            var ipa = new Uri(ConfigurationManager.AppSettings["version_url_" + ConfigurationManager.AppSettings["language"]]).Host;
             bool result = false;
             try
             {

@@ -205,6 +205,7 @@ namespace Evdevex.Camera
                     if (frameLen > 0)
                     {
                         _last = DateTime.Now.TimeOfDay;
+                        Helper.CaptureHelper.ReportFrameArrived();
                         if (!IsLock)
                         {
                             var bitmap = GetImage(buf, frameLen);

@@ -29,6 +29,11 @@ public class CaptureHelper {
   public static event Action<int> OnFrameSourceState;
 
   /// <summary>
+  /// 无线摄像头帧到达
+  /// </summary>
+  public static void ReportFrameArrived() => OnFrameSourceState?.Invoke(1);
+
+  /// <summary>
   /// 当前使用的摄像头改变
   /// </summary>
   public static event Action CurrentDeviceChanged;

@@ -18,9 +18,9 @@ namespace Evdevex.WenApi
             };
         }
 
-        public void Insert(Version version, int softId, string softName, string start, string end, string time, string reportType)
+        public Task Insert(Version version, int softId, string softName, string start, string end, string time, string reportType)
         {
-            Task.Run(() =>
+            return Task.Run(() =>
             {
                 int softCode = Convert.ToInt32($"{version.Major}{version.Minor:D2}{version.Build:D3}");
                 string softNum = version.ToString();
