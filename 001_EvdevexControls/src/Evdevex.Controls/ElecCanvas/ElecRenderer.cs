@@ -1,7 +1,7 @@
 namespace Evdevex.Controls;
 
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Windows;
 using System.Windows.Input;
@@ -11,19 +11,19 @@ using System.Windows.Input.StylusPlugIns;
 internal class ElecRenderer : DynamicRenderer
 {
     private readonly ElecCanvas Ink;
-    public readonly Dictionary<int, StylusModel> Strokes;
+    public readonly ConcurrentDictionary<int, StylusModel> Strokes;
     int? EraseId;
     public ElecRenderer(ElecCanvas ink)
     {
         Ink = ink;
-        Strokes = new Dictionary<int, StylusModel>();
+        Strokes = new ConcurrentDictionary<int, StylusModel>();
     }
 
-    protected override async void OnStylusMove(RawStylusInput input)
+    protected override void OnStylusMove(RawStylusInput input)
     {
         if (input.StylusDeviceId != 0)
             return;
-        await Ink.Dispatcher.InvokeAsync(() =>
+        _ = Ink.Dispatcher.InvokeAsync(() =>
         {
             if (!Strokes.ContainsKey(input.StylusDeviceId))
             {
@@ -39,9 +39,8 @@ internal class ElecRenderer : DynamicRenderer
             switch (Ink.InkMode)
             {
                 case ElecInkMode.Ink:
-                    if(Strokes.ContainsKey(input.StylusDeviceId))
+                    if(Strokes.TryGetValue(input.StylusDeviceId, out var getStroke))
                     {
-                        var getStroke=Strokes[input.StylusDeviceId];
                         if(getStroke.Timestamp>input.Timestamp){return;}
                         DrawLine(getStroke,stylusPoints);
                         getStroke.StylusPointCollection = input.GetStylusPoints();
@@ -51,12 +50,11 @@ internal class ElecRenderer : DynamicRenderer
                     break;
                 case ElecInkMode.Erase:
                     {
-                        if (!Strokes.ContainsKey(input.StylusDeviceId))
+                        if (!Strokes.TryGetValue(input.StylusDeviceId, out var getstroke))
                         {
                             return;
                         }
 
-                        var getstroke = Strokes[input.StylusDeviceId];
                         if (getstroke.Timestamp > input.Timestamp)
                         {
                             return;
@@ -126,9 +124,8 @@ internal class ElecRenderer : DynamicRenderer
             switch (Ink.InkMode)
             {
                 case ElecInkMode.Ink:
-                    if(Strokes.ContainsKey(id))
+                    if(Strokes.TryGetValue(id, out var getStroke))
                     {
-                        var getStroke=Strokes[id];
                         if(getStroke.Timestamp>timespan){return;}
                         
                         DrawLine(getStroke,p);
@@ -139,12 +136,11 @@ internal class ElecRenderer : DynamicRenderer
                     break;
                 case ElecInkMode.Erase:
                     {
-                        if (!Strokes.ContainsKey(id))
+                        if (!Strokes.TryGetValue(id, out var getstroke))
                         {
                             return;
                         }
 
-                        var getstroke = Strokes[id];
                         if (getstroke.Timestamp > timespan)
                         {
                             return;
@@ -215,7 +211,7 @@ internal class ElecRenderer : DynamicRenderer
 
     public void ReleaseStylus(int id)
     {
-        Strokes.Remove(id);
+        Strokes.TryRemove(id, out _);
         _ = Ink.Dispatcher.InvokeAsync(() =>
         {
             if (Ink.InkMode == ElecInkMode.Erase)
