@@ -75,6 +75,12 @@ namespace Evdevex.Booth
             }
             catch (Exception ex)
             {
+                LogHelper.Error(ex);
+                //主窗口未能显示时退出，不留下无窗口的进程
+                if (base.MainWindow?.IsVisible != true)
+                {
+                    Environment.Exit(1);
+                }
             }
 
         }

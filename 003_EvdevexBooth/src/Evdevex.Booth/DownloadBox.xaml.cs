@@ -5,6 +5,7 @@ using System.IO;
 using System.Net;
 using System.Threading.Tasks;
 using System.Windows;
+using Evdevex.Helper;
 using Evdevex.Language;
 
 namespace Evdevex.Booth
@@ -59,7 +60,14 @@ namespace Evdevex.Booth
             }
             Downloaded?.Invoke(_downloadUrl, path);
             Hide();
-            await Task.Run(() => Process.Start(new ProcessStartInfo(path) { UseShellExecute = true })?.WaitForExit());
+            try
+            {
+                await Task.Run(() => Process.Start(new ProcessStartInfo(path) { UseShellExecute = true })?.WaitForExit());
+            }
+            catch (Exception ex)
+            {
+                ex.Error();
+            }
             Installed?.Invoke(path);
             Close();
         }

@@ -632,7 +632,7 @@ namespace Evdevex.Booth
                         this.listScrollMove[sender] = (o.viewer, p);
                         if (o.viewer.HorizontalScrollBarVisibility != ScrollBarVisibility.Disabled)
                         {
-                            o.viewer.ScrollToHorizontalOffset(o.viewer.HorizontalOffset + x);
+                            o.viewer.ScrollToHorizontalOffset(o.viewer.HorizontalOffset - x);
                         }
                         if (o.viewer.VerticalScrollBarVisibility != ScrollBarVisibility.Disabled)
                         {

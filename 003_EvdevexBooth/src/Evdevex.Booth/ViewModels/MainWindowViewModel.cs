@@ -626,6 +626,7 @@ namespace Evdevex.Booth.ViewModels
                             isRestoring = false;
                             if (redo)
                             {
+                                redo = false;
                                 Task.Run(async () =>
                                 {
                                     await Task.Delay(3000);
@@ -2127,7 +2128,7 @@ namespace Evdevex.Booth.ViewModels
                 ProcessStartInfo start = new ProcessStartInfo();
                 start.Arguments = string.Join(" ", url, language);
                 start.FileName = filepath;
-                start.UseShellExecute = false;
+                start.UseShellExecute = true;
                 start.Verb = "runas";
                 Process.Start(start);
 

@@ -55,9 +55,17 @@ namespace Evdevex.Booth
                 using var bitmap = new System.Drawing.Bitmap(_rect.Width, _rect.Height, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
                 // 从屏幕复制图片至以bitmap（将截图数据写入内存）
                 using var g = System.Drawing.Graphics.FromImage(bitmap);
-                g.CopyFromScreen(_rect.X, _rect.Y, 0, 0, new System.Drawing.Size(_rect.Width, _rect.Height), System.Drawing.CopyPixelOperation.SourceCopy);
+                try
+                {
+                    g.CopyFromScreen(_rect.X, _rect.Y, 0, 0, new System.Drawing.Size(_rect.Width, _rect.Height), System.Drawing.CopyPixelOperation.SourceCopy);
+                }
+                catch
+                {
+                    //截屏失败（如锁屏）时跳过这一帧，稍后再试
+                    continue;
+                }
                 Scan(bitmap);
-                var path = System.IO.Path.ChangeExtension(System.IO.Path.GetTempFileName(), ".jpg");
+                var path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ScanQRCode.jpg");
                 bitmap.Save(path);
             }
         }
