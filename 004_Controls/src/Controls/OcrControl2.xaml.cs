@@ -222,7 +222,11 @@ namespace Evdevex.OCR
             }
             finally
             {
-                EndOcrControl();
+                //成功时已结束，重新识别时已重新打开：只结束仍在框选的界面
+                if (canMoveRect)
+                {
+                    EndOcrControl();
+                }
             }
         }
     }
