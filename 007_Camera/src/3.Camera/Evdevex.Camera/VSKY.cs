@@ -208,8 +208,15 @@ namespace Evdevex.Camera
                         Helper.CaptureHelper.ReportFrameArrived();
                         if (!IsLock)
                         {
-                            var bitmap = GetImage(buf, frameLen);
-                            DrawImage(bitmap);
+                            try
+                            {
+                                var bitmap = GetImage(buf, frameLen);
+                                DrawImage(bitmap);
+                            }
+                            catch
+                            {
+                                //无法解码的帧跳过
+                            }
                         }
                     }
                 }
@@ -220,7 +227,9 @@ namespace Evdevex.Camera
         private System.Drawing.Bitmap GetImage(byte[] buf, int frameLen)
         {
             var bmpStream2 = new MemoryStream(buf, 0, frameLen);
-            var bmp = (System.Drawing.Bitmap)System.Drawing.Image.FromStream(bmpStream2);
+            //复制出图像，绘制时不再依赖已关闭的流和被下一帧覆盖的缓冲区
+            using var image = System.Drawing.Image.FromStream(bmpStream2);
+            var bmp = new System.Drawing.Bitmap(image);
             bmpStream2.Dispose();
             bmpStream2.Close();
             return bmp;
@@ -248,7 +257,7 @@ namespace Evdevex.Camera
                         CameraView.FrameSource.Source = _bitmap;
                     }
                     _bitmap.Lock();
-                    System.Drawing.Bitmap p2b = new System.Drawing.Bitmap(w, h, _bitmap.BackBufferStride, bmp.PixelFormat, _bitmap.BackBuffer);
+                    System.Drawing.Bitmap p2b = new System.Drawing.Bitmap(w, h, _bitmap.BackBufferStride, System.Drawing.Imaging.PixelFormat.Format24bppRgb, _bitmap.BackBuffer);
                     var g = System.Drawing.Graphics.FromImage(p2b);
                     g.Clear(System.Drawing.Color.White);
                     g.DrawImage(bmp, new System.Drawing.Rectangle(0, 0, w, h));
@@ -340,6 +349,7 @@ namespace Evdevex.Camera
                 return;
             }
             _isDispose = true;
+            Valid = false;
 
             if (_pCamera == IntPtr.Zero)
             {
@@ -353,7 +363,10 @@ namespace Evdevex.Camera
                     await Task.Delay(50);
                 }
                 await Task.Delay(500);
-                LastVSKY = null;
+                if (LastVSKY == this)
+                {
+                    LastVSKY = null;
+                }
                 ML_StopPreview(_pCamera);
                 ReleaseCom(_pCamera);
                 _pCamera = IntPtr.Zero;
@@ -397,7 +410,10 @@ namespace Evdevex.Camera
                 await Task.Delay(50);
             }
             await Task.Delay(500);
-            LastVSKY = null;
+            if (LastVSKY == this)
+            {
+                LastVSKY = null;
+            }
             ML_StopPreview(_pCamera);
             ReleaseCom(_pCamera);
             _pCamera = IntPtr.Zero;

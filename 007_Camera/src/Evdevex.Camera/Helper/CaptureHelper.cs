@@ -407,27 +407,38 @@ public class CaptureHelper {
   }
 
   public void RendererFrame() {
+    //上一帧仍在绘制时跳过；绘制用这一帧的副本，采集线程可继续写 FrameBgr
+    if (isRendering) return;
+    var frame = FrameBgr?.Clone();
+    if (frame == null) return;
+    isRendering = true;
     _ = Task.Run(() => {
       try {
-        if (FrameBgr == null) return;
         if (CurrentResolution != null) {
-          if (FrameBgr.Width * FrameBgr.Height > CurrentResolution.Width * CurrentResolution.Height) {
-            var tmp = FrameBgr.Clone();
-            OpenCvSharp.Cv2.Resize(tmp, FrameBgr, new OpenCvSharp.Size(CurrentResolution.Width, CurrentResolution.Height));
+          if (frame.Width * frame.Height > CurrentResolution.Width * CurrentResolution.Height) {
+            var tmp = frame.Clone();
+            OpenCvSharp.Cv2.Resize(tmp, frame, new OpenCvSharp.Size(CurrentResolution.Width, CurrentResolution.Height));
             tmp?.Dispose();
           }
         }
 
         _ = FrameSource.Dispatcher.InvokeAsync(() => {
-          if (FrameBgr == null) return;
-          var writeableBitmap = FrameSource.Source as WriteableBitmap;
-          if (writeableBitmap == null || writeableBitmap.PixelWidth != FrameBgr.Width || writeableBitmap.PixelHeight != FrameBgr.Height) {
-            writeableBitmap = new WriteableBitmap(FrameBgr.Width, FrameBgr.Height, 96, 96, PixelFormats.Bgr24, null);
-            FrameSource.Source = writeableBitmap;
+          try {
+            var writeableBitmap = FrameSource.Source as WriteableBitmap;
+            if (writeableBitmap == null || writeableBitmap.PixelWidth != frame.Width || writeableBitmap.PixelHeight != frame.Height) {
+              writeableBitmap = new WriteableBitmap(frame.Width, frame.Height, 96, 96, PixelFormats.Bgr24, null);
+              FrameSource.Source = writeableBitmap;
+            }
+            WriteableBitmapConverter.ToWriteableBitmap(frame, writeableBitmap);
+          } finally {
+            frame.Dispose();
+            isRendering = false;
           }
-          WriteableBitmapConverter.ToWriteableBitmap(FrameBgr, writeableBitmap);
         }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
-      } catch { }
+      } catch {
+        frame.Dispose();
+        isRendering = false;
+      }
     });
   }
 

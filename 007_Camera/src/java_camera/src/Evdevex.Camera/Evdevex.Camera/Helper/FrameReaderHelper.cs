@@ -15,7 +15,7 @@ namespace Evdevex.Camera.Helper
 
         public async void FrameReader_FrameArrived(MediaFrameReader sender, MediaFrameArrivedEventArgs args)
         {
-            MediaFrameReference? frameRef = sender.TryAcquireLatestFrame();
+            using MediaFrameReference? frameRef = sender.TryAcquireLatestFrame();
             if (frameRef == null) return;
 
             SoftwareBitmap? bitmap = frameRef.VideoMediaFrame?.SoftwareBitmap;
