@@ -118,13 +118,13 @@ namespace Evdevex.Camera
         private bool isManipulating;
         private void CameraPanel_ManipulationStarted(object sender, ManipulationStartedEventArgs e)
         {
-            if (ink.InkMode != ElecInkMode.Select)
+            if (ink.InkMode != ElecInkMode.None)
                 return;
             isManipulation = e.Manipulators.Count() > 1;
         }
         private async void CameraPanel_ManipulationDelta(object sender, ManipulationDeltaEventArgs e)
         {
-            if (ink.InkMode != ElecInkMode.Select || isManipulating)
+            if (ink.InkMode != ElecInkMode.None || isManipulating)
                 return;
             e.Handled = true;
             isManipulation = e.Manipulators.Count() > 1;
@@ -258,7 +258,7 @@ namespace Evdevex.Camera
             while (true)
             {
                 await Task.Delay(20);
-                if (ink.InkMode != ElecInkMode.Select || isManipulation || sn != mouseIndex || e.LeftButton != MouseButtonState.Pressed)
+                if (ink.InkMode != ElecInkMode.None || isManipulation || sn != mouseIndex || e.LeftButton != MouseButtonState.Pressed)
                     break;
                 Point next = e.GetPosition(CameraPanel);
                 double dx = next.X - prev.X;
@@ -296,7 +296,7 @@ namespace Evdevex.Camera
                 TouchPoint? point = e.GetTouchPoint(CameraPanel);
                 if (point == null || point.Action == TouchAction.Up) break;
                 await Task.Delay(20);
-                if (ink.InkMode != ElecInkMode.Select || isManipulation || sn != mouseIndex || !e.TouchDevice.IsActive)
+                if (ink.InkMode != ElecInkMode.None || isManipulation || sn != mouseIndex || !e.TouchDevice.IsActive)
                     break;
                 Point next = e.GetTouchPoint(CameraPanel).Position;
                 double dx = next.X - prev.X;

@@ -48,9 +48,7 @@ public class CanvasManager
                     CurrentCanvas.InkMode = ElecInkMode.Erase;
                     CurrentCanvas.IsHitTestVisible = true;
 
-                    var eraseSize=EraserSize.Width;
-                    var eraseHeight = EraserSize.Height;
-                    CurrentCanvas.LoadedEraseAdorner(eraseSize, eraseHeight);
+                    CurrentCanvas.LoadedEraseAdorner(EraserSize.Width, EraserSize.Height);
                 }
                 break;
         }
@@ -63,9 +61,7 @@ public class CanvasManager
         {
             foreach (var ink in Elecs)
             {
-                var eraseSize = EraserSize.Width;
-                var eraseHeight = EraserSize.Height;
-                ink.LoadedEraseAdorner(eraseSize, eraseHeight);
+                ink.LoadedEraseAdorner(EraserSize.Width, EraserSize.Height);
             }
         }
     }
@@ -99,9 +95,7 @@ public class CanvasManager
                     if (ink.Equals(CurrentCanvas))
                     {
                         ink.IsHitTestVisible = true;
-                        var eraseSize = EraserSize.Width;
-                        var eraseHeight = EraserSize.Height;
-                        ink.LoadedEraseAdorner(eraseSize, eraseHeight);
+                        ink.LoadedEraseAdorner(EraserSize.Width, EraserSize.Height);
                     }
 
                     break;

@@ -2206,7 +2206,7 @@ namespace Evdevex.Camera
 
         private void CameraPanel_ManipulationStarted(object sender, ManipulationStartedEventArgs e)
         {
-            if (ink.InkMode != ElecInkMode.Kneading)
+            if (ink.InkMode != ElecInkMode.None)
             {
                 return;
             }
@@ -2216,7 +2216,7 @@ namespace Evdevex.Camera
         private bool isManipulating = false;
         private async void CameraPanel_ManipulationDelta(object sender, ManipulationDeltaEventArgs e)
         {
-            if (ink.InkMode != ElecInkMode.Kneading || isManipulating)
+            if (ink.InkMode != ElecInkMode.None || isManipulating)
             {
                 return;
             }
@@ -2248,7 +2248,7 @@ namespace Evdevex.Camera
 
         private void CameraPanel_ManipulationCompleted(object sender, ManipulationCompletedEventArgs e)
         {
-            if (ink.InkMode != ElecInkMode.Kneading) return;
+            if (ink.InkMode != ElecInkMode.None) return;
 
             isManipulation = e.Manipulators.Count() > 1;
         }
@@ -2397,7 +2397,7 @@ namespace Evdevex.Camera
             while (true)
             {
                 await Task.Delay(20);
-                if (ink.InkMode != ElecInkMode.Kneading || isManipulation || mouseIndex != this.mouseIndex || e.LeftButton != MouseButtonState.Pressed) break;
+                if (ink.InkMode != ElecInkMode.None || isManipulation || mouseIndex != this.mouseIndex || e.LeftButton != MouseButtonState.Pressed) break;
                 var point = e.GetPosition(this.CameraPanel);
                 var deltaX = point.X - prev.X;
                 var deltaY = point.Y - prev.Y;
@@ -2446,7 +2446,7 @@ namespace Evdevex.Camera
                 if (point == null || point.Action == TouchAction.Up)
                     break;
                 await Task.Delay(20);
-                if (ink.InkMode != ElecInkMode.Kneading || isManipulation || mouseIndex != this.mouseIndex || !e.TouchDevice.IsActive) break;
+                if (ink.InkMode != ElecInkMode.None || isManipulation || mouseIndex != this.mouseIndex || !e.TouchDevice.IsActive) break;
                 var pos = e.GetTouchPoint(this.CameraPanel).Position;
                 var deltaX = pos.X - prev.X;
                 var deltaY = pos.Y - prev.Y;

@@ -6,10 +6,6 @@ namespace Evdevex.Controls;
 public enum ElecInkMode
 {
     None = 0,
-    Default = None,
-    Select = None,
-    Kneading = None,
     Ink = 1,
-    Erase = 2,
-    Eraser = Erase
+    Erase = 2
 }

@@ -39,23 +39,23 @@ internal class ElecRenderer : DynamicRenderer
             switch (Ink.InkMode)
             {
                 case ElecInkMode.Ink:
-                    if(Strokes.TryGetValue(input.StylusDeviceId, out var getStroke))
+                    if(Strokes.TryGetValue(input.StylusDeviceId, out var stroke))
                     {
-                        if(getStroke.Timestamp>input.Timestamp){return;}
-                        DrawLine(getStroke,stylusPoints);
-                        getStroke.StylusPointCollection = input.GetStylusPoints();
-                        getStroke.Timestamp = input.Timestamp;
-                        getStroke.StylusDeviceId = input.StylusDeviceId;
+                        if(stroke.Timestamp>input.Timestamp){return;}
+                        DrawLine(stroke,stylusPoints);
+                        stroke.StylusPointCollection = input.GetStylusPoints();
+                        stroke.Timestamp = input.Timestamp;
+                        stroke.StylusDeviceId = input.StylusDeviceId;
                     }
                     break;
                 case ElecInkMode.Erase:
                     {
-                        if (!Strokes.TryGetValue(input.StylusDeviceId, out var getstroke))
+                        if (!Strokes.TryGetValue(input.StylusDeviceId, out var eraseStroke))
                         {
                             return;
                         }
 
-                        if (getstroke.Timestamp > input.Timestamp)
+                        if (eraseStroke.Timestamp > input.Timestamp)
                         {
                             return;
                         }
@@ -65,9 +65,9 @@ internal class ElecRenderer : DynamicRenderer
                             if (input.StylusDeviceId == EraseId.Value)
                             {
                                 Ink.Erasing(stylusPoints.Last().ToPoint());
-                                getstroke.StylusPointCollection = input.GetStylusPoints();
-                                getstroke.Timestamp = input.Timestamp;
-                                getstroke.StylusDeviceId = input.StylusDeviceId;
+                                eraseStroke.StylusPointCollection = input.GetStylusPoints();
+                                eraseStroke.Timestamp = input.Timestamp;
+                                eraseStroke.StylusDeviceId = input.StylusDeviceId;
                             }
                         }
                         break;
@@ -78,7 +78,7 @@ internal class ElecRenderer : DynamicRenderer
         base.OnStylusMove(input);
     }
 
-    public void StylusDown(int id, int timespan, StylusPointCollection stylusPoints)
+    public void StylusDown(int id, int timestamp, StylusPointCollection stylusPoints)
     {
         var p = stylusPoints?.FirstOrDefault();
         if (p != null && ElementBounds != default)
@@ -100,13 +100,13 @@ internal class ElecRenderer : DynamicRenderer
                             Ink.StartErase(stylusPoints.Last().ToPoint());
                         }
                     });
-                    Strokes.TryAdd(id, new StylusModel { StylusDeviceId = id, StylusPointCollection = stylusPoints, Timestamp = timespan });
+                    Strokes.TryAdd(id, new StylusModel { StylusDeviceId = id, StylusPointCollection = stylusPoints, Timestamp = timestamp });
                 }
             }
         }
     }
 
-    public async void StylusMove(int id, int timespan, StylusPointCollection stylusPoints)
+    public async void StylusMove(int id, int timestamp, StylusPointCollection stylusPoints)
     {
         await Ink.Dispatcher.InvokeAsync(() =>
         {
@@ -115,8 +115,7 @@ internal class ElecRenderer : DynamicRenderer
                 return;
             }
 
-            var p = stylusPoints;
-            if (p == null)
+            if (stylusPoints == null)
             {
                 return;
             }
@@ -124,24 +123,24 @@ internal class ElecRenderer : DynamicRenderer
             switch (Ink.InkMode)
             {
                 case ElecInkMode.Ink:
-                    if(Strokes.TryGetValue(id, out var getStroke))
+                    if(Strokes.TryGetValue(id, out var stroke))
                     {
-                        if(getStroke.Timestamp>timespan){return;}
+                        if(stroke.Timestamp>timestamp){return;}
                         
-                        DrawLine(getStroke,p);
-                        getStroke.StylusPointCollection = stylusPoints;
-                        getStroke.Timestamp = timespan;
-                        getStroke.StylusDeviceId = id;
+                        DrawLine(stroke,stylusPoints);
+                        stroke.StylusPointCollection = stylusPoints;
+                        stroke.Timestamp = timestamp;
+                        stroke.StylusDeviceId = id;
                     }
                     break;
                 case ElecInkMode.Erase:
                     {
-                        if (!Strokes.TryGetValue(id, out var getstroke))
+                        if (!Strokes.TryGetValue(id, out var eraseStroke))
                         {
                             return;
                         }
 
-                        if (getstroke.Timestamp > timespan)
+                        if (eraseStroke.Timestamp > timestamp)
                         {
                             return;
                         }
@@ -150,10 +149,10 @@ internal class ElecRenderer : DynamicRenderer
                         {
                             if (id == EraseId.Value)
                             {
-                                Ink.Erasing(p.Last().ToPoint());
-                                getstroke.StylusPointCollection = stylusPoints;
-                                getstroke.Timestamp = timespan;
-                                getstroke.StylusDeviceId = id;
+                                Ink.Erasing(stylusPoints.Last().ToPoint());
+                                eraseStroke.StylusPointCollection = stylusPoints;
+                                eraseStroke.Timestamp = timestamp;
+                                eraseStroke.StylusDeviceId = id;
                             }
                         }
                         break;

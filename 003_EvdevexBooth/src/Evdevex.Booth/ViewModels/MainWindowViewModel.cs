@@ -1985,12 +1985,12 @@ namespace Evdevex.Booth.ViewModels
             CanvasManager.SetAllElecCanvasType((ElecInkMode)inkModel);
             switch ((ElecInkMode)inkModel)
             {
-                case ElecInkMode.Default:
+                case ElecInkMode.None:
                     View.Camera.IsLocked = false;
                     break;
 
                 case ElecInkMode.Ink:
-                case ElecInkMode.Eraser:
+                case ElecInkMode.Erase:
                     View.Camera.IsLocked = true;
                     break;
             }
