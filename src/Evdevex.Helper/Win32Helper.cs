@@ -36,7 +36,7 @@ namespace Evdevex.Helper
             return IntPtr.Zero;
         }
 
-        public static void MiniAll()
+        public static void MinimizeAll()
         {
             var type = Type.GetTypeFromProgID("Shell.Application");
             var obj = Activator.CreateInstance(type);
@@ -59,16 +59,16 @@ namespace Evdevex.Helper
         /// http://stackoverflow.com/questions/12840158/c-sharp-setforegroundwindow-for-window-in-another-process
         /// http://stackoverflow.com/questions/18289197/how-to-bring-another-process-to-the-foreground-c-sharp
         /// </summary>
-        public static bool ActiveWindow(IntPtr intPtr)
+        public static bool ActiveWindow(IntPtr hWnd)
         {
-            var forgroundWindow = GetForegroundWindow();
-            if (forgroundWindow != intPtr)
+            var foregroundWindow = GetForegroundWindow();
+            if (foregroundWindow != hWnd)
             {
-                SwitchToThisWindow(forgroundWindow, false);
-                IntPtr remoteThreadId = GetWindowThreadProcessId(forgroundWindow, IntPtr.Zero);
+                SwitchToThisWindow(foregroundWindow, false);
+                IntPtr remoteThreadId = GetWindowThreadProcessId(foregroundWindow, IntPtr.Zero);
                 IntPtr currentThreadId = GetCurrentThreadId();
                 AttachThreadInput(currentThreadId, remoteThreadId, true);
-                SwitchToThisWindow(intPtr, true);
+                SwitchToThisWindow(hWnd, true);
                 AttachThreadInput(currentThreadId, remoteThreadId, false);
                 return true;
             }
