@@ -126,7 +126,7 @@ namespace Evdevex.Booth
         private void SwitchLeftRightToolPositionClick(object sender, RoutedEventArgs e)
         {
             Storyboard storyboard = new Storyboard();
-            bool isOnLeft = Math.Abs(leftTooBarTranslateTransform.X) < 1;
+            bool isOnLeft = Math.Abs(leftToolBarTranslateTransform.X) < 1;
             if (isOnLeft)
             {
                 leftBarSwitchButton.Style = this.Resources["tg_switch_right"] as Style;
@@ -520,7 +520,7 @@ namespace Evdevex.Booth
                 btnDevices.IsChecked = false;
                 btnResolution.IsChecked = false;
                 btnMenu.IsChecked = false;
-                if (list.Uid != "Parer")
+                if (list.Uid != "Paper")
                 {
                     if (DataContext is MainWindowViewModel vm)
                         vm.IsOpenPhoto = false;

@@ -45,12 +45,12 @@ namespace Evdevex.Camera
         /// 设备改变的事件
         /// </summary>
         public static readonly RoutedEvent DeviceChangeEvent =
-               EventManager.RegisterRoutedEvent("DeviceChanegdEvent", RoutingStrategy.Direct, typeof(RoutedEventHandler), typeof(CameraPreview));
+               EventManager.RegisterRoutedEvent("DeviceChangedEvent", RoutingStrategy.Direct, typeof(RoutedEventHandler), typeof(CameraPreview));
 
         /// <summary>
         /// 设备改变的事件
         /// </summary>
-        public event RoutedEventHandler DeviceChanegd
+        public event RoutedEventHandler DeviceChanged
         {
             add
             {

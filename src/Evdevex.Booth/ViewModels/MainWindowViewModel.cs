@@ -83,8 +83,8 @@ namespace Evdevex.Booth.ViewModels
         private Photo _seat;
         private int _selectedIndex;
         private double _qRCodeProgressValue;
-        private int _waitQRCord;
-        private int _showQRCord;
+        private int _waitQRCode;
+        private int _showQRCode;
         private ImageSource _qRCodeImg;
 
         public ObservableCollection<Photo> PhotoList
@@ -296,23 +296,23 @@ namespace Evdevex.Booth.ViewModels
             }
         }
 
-        public int WaitQRCord
+        public int WaitQRCode
         {
-            get => _waitQRCord;
+            get => _waitQRCode;
             set
             {
-                _waitQRCord = value;
-                RaisePropertyChanged("WaitQRCord");
+                _waitQRCode = value;
+                RaisePropertyChanged("WaitQRCode");
             }
         }
 
-        public int ShowQRCord
+        public int ShowQRCode
         {
-            get => _showQRCord;
+            get => _showQRCode;
             set
             {
-                _showQRCord = value;
-                RaisePropertyChanged("ShowQRCord");
+                _showQRCode = value;
+                RaisePropertyChanged("ShowQRCode");
             }
         }
 
@@ -474,7 +474,7 @@ namespace Evdevex.Booth.ViewModels
         {
             View = window;
 
-            View.Camera.DeviceChanegd += Camera_DeviceChanegd;
+            View.Camera.DeviceChanged += Camera_DeviceChanged;
             View.Camera.IsLockedChanged += (b) =>
             {
                 if (!b)
@@ -591,7 +591,7 @@ namespace Evdevex.Booth.ViewModels
             CurrentLanguage = language;
         }
 
-        private async void Camera_DeviceChanegd(object sender, RoutedEventArgs e)
+        private async void Camera_DeviceChanged(object sender, RoutedEventArgs e)
         {
             await Task.Delay(5000);
             Restore();
@@ -822,9 +822,9 @@ namespace Evdevex.Booth.ViewModels
         /// <summary>
         /// 添加无线设备
         /// </summary>
-        public RelayCommand ExecuteAddEireless
+        public RelayCommand ExecuteAddWireless
         {
-            get { return new RelayCommand(OnAddEireless); }
+            get { return new RelayCommand(OnAddWireless); }
         }
 
         /// <summary>
@@ -850,11 +850,11 @@ namespace Evdevex.Booth.ViewModels
                 return new RelayCommand<object>(OnFullScreen5);
             }
         }
-        public RelayCommand ExecuteRefrenchCameraCommand
+        public RelayCommand ExecuteRefreshCameraCommand
         {
             get
             {
-                return new RelayCommand(OnRefrenchCamera);
+                return new RelayCommand(OnRefreshCamera);
             }
         }
         #endregion
@@ -1228,7 +1228,7 @@ namespace Evdevex.Booth.ViewModels
             }
         }
 
-        private void OnRefrenchCamera()
+        private void OnRefreshCamera()
         {
             View.Camera.LoadCameras();
         }
@@ -1429,15 +1429,15 @@ namespace Evdevex.Booth.ViewModels
                 {
                     QRCodeProgressValue = 0;
 
-                    WaitQRCord = 1;
-                    ShowQRCord = 1;
+                    WaitQRCode = 1;
+                    ShowQRCode = 1;
 
                     var isOk = false;
                     double ll = PhotoList.Count(x => x.IsMultiple);
                     Task.Run(async () =>
                     {
                         Random r = new Random();
-                        while (WaitQRCord == 1 && ShowQRCord == 1)
+                        while (WaitQRCode == 1 && ShowQRCode == 1)
                         {
                             View.Dispatcher.InvokeAsync(new Action(() =>
                             {
@@ -1447,7 +1447,7 @@ namespace Evdevex.Booth.ViewModels
                                     var tt = QRCodeProgressValue + r.Next(5, 10);
                                     if (tt > 100)
                                     {
-                                        WaitQRCord = 2;
+                                        WaitQRCode = 2;
                                     }
                                     else
                                     {
@@ -1541,14 +1541,14 @@ namespace Evdevex.Booth.ViewModels
                                     return;
                                 }
                             }
-                            WaitQRCord = 3;
+                            WaitQRCode = 3;
                         }
                     }
                 }
                 catch (Exception ex)
                 {
                     ex.Error();
-                    WaitQRCord = 3;
+                    WaitQRCode = 3;
                 }
                 finally
                 {
@@ -1564,7 +1564,7 @@ namespace Evdevex.Booth.ViewModels
         {
             if (int.TryParse(obj?.ToString(), out int t))
             {
-                ShowQRCord = t;
+                ShowQRCode = t;
             }
         }
 
@@ -2483,7 +2483,7 @@ namespace Evdevex.Booth.ViewModels
             }
         }
 
-        private void OnAddEireless()
+        private void OnAddWireless()
         {
             WlanDialog wifiDialog = new WlanDialog();
             wifiDialog.BindSuccess = new Action<WlanItem>(BindWlanSuccess);
