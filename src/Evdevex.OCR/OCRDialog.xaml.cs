@@ -47,10 +47,9 @@ namespace Evdevex.OCR
             {
                 using (System.Drawing.Bitmap bitmap = ImageHelper.Snapshot())
                 {
-                    var imageSource = ImageHelper.BitmapToImage(bitmap);
-                    Bitmap = imageSource;
+                    Bitmap = ImageHelper.BitmapToImage(bitmap);
                     img.Source = Bitmap;
-                    this.MouseLeftButtonDown += MainWindow_PreviewMouseLeftButtonDown;
+                    this.MouseLeftButtonDown += OCRDialog_MouseLeftButtonDown;
                     grid.Visibility = Visibility.Visible;
                 }
             }
@@ -62,7 +61,7 @@ namespace Evdevex.OCR
 
         private BitmapSource Bitmap { get; set; }
         private Point Start { get; set; }
-        private async void MainWindow_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        private async void OCRDialog_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             await Task.Delay(50);
             if (!grid.IsMouseOver || c2.Width.Value == 0)

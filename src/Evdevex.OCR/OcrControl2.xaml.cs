@@ -121,27 +121,27 @@ namespace Evdevex.OCR
             canMoveRect = true;
         }
 
-        bool isMouseDown2;
-        Point startPoint2;
+        bool isRectMouseDown;
+        Point rectStartPoint;
         private void rectangle_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             if (canMoveRect)
             {
                 mask.Clip = RectangleGeometry;
-                isMouseDown2 = true;
-                startPoint2 = e.GetPosition(this);
+                isRectMouseDown = true;
+                rectStartPoint = e.GetPosition(this);
                 btnPanel.Visibility = Visibility.Hidden;
             }
         }
 
         private void rectangle_PreviewMouseMove(object sender, MouseEventArgs e)
         {
-            if (!isMouseDown2) return;
+            if (!isRectMouseDown) return;
             if (e.LeftButton == MouseButtonState.Pressed)
             {
                 Point newPos = e.GetPosition(this);
-                double top = rectangle.Margin.Top + newPos.Y - startPoint2.Y;
-                double left = rectangle.Margin.Left + newPos.X - startPoint2.X;
+                double top = rectangle.Margin.Top + newPos.Y - rectStartPoint.Y;
+                double left = rectangle.Margin.Left + newPos.X - rectStartPoint.X;
                 if (top < 0)
                     top = 0;
                 if (top + rectangle.Height > ActualHeight)
@@ -151,7 +151,7 @@ namespace Evdevex.OCR
                 if (left + rectangle.Width > ActualWidth)
                     left = ActualWidth - rectangle.Width;
                 rectangle.Margin = new Thickness(left, top, 0, 0);
-                startPoint2 = newPos;
+                rectStartPoint = newPos;
             }
         }
 
@@ -177,7 +177,7 @@ namespace Evdevex.OCR
             }
             btnPanel.Margin = new Thickness(x, y, 0, 0);
             btnPanel.Visibility = Visibility.Visible;
-            isMouseDown2 = false;
+            isRectMouseDown = false;
         }
 
         public void EndOcrControl()
@@ -190,12 +190,12 @@ namespace Evdevex.OCR
             StaticApp.Instance.IsBreaker = false;
         }
 
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void Close_Click(object sender, RoutedEventArgs e)
         {
             EndOcrControl();
         }
 
-        private void Button_Click_1(object sender, RoutedEventArgs e)
+        private void Discern_Click(object sender, RoutedEventArgs e)
         {
             try
             {

@@ -47,11 +47,11 @@ namespace Evdevex.OCR
             {
                 try
                 {
-                    var result = BaiduOCRHelper.Discern(data, (string errer) =>
+                    var result = BaiduOCRHelper.Discern(data, (string error) =>
                     {
                         Dispatcher.InvokeAsync(() =>
                         {
-                            Errer.Text = errer;
+                            ErrorText.Text = error;
                         });
                     });
                     Dispatcher.BeginInvoke(new Action(() =>
