@@ -25,12 +25,12 @@ namespace Evdevex.WenApi
                 int softCode = Convert.ToInt32($"{version.Major}{version.Minor:D2}{version.Build:D3}");
                 string softNum = version.ToString();
 
-                string getWinOsSql = "select * from {0}";
-                ManagementObjectSearcher getWinOsSear = new ManagementObjectSearcher(string.Format(getWinOsSql, "Win32_OperatingSystem"));
+                string selectAllSql = "select * from {0}";
+                ManagementObjectSearcher osSearcher = new ManagementObjectSearcher(string.Format(selectAllSql, "Win32_OperatingSystem"));
 
                 int osCode = 0;
                 string osNum = string.Empty;
-                foreach (var item in getWinOsSear.Get())
+                foreach (var item in osSearcher.Get())
                 {
                     Version winVersion = new Version(item["Version"].ToString());
 
@@ -43,30 +43,30 @@ namespace Evdevex.WenApi
                 string etMac = string.Empty;
                 string wifiMac = string.Empty;
 
-                ManagementObjectSearcher ms = new ManagementObjectSearcher(string.Format(getWinOsSql, "Win32_NetworkAdapter"));
-                foreach (ManagementObject ip in ms.Get())
+                ManagementObjectSearcher adapterSearcher = new ManagementObjectSearcher(string.Format(selectAllSql, "Win32_NetworkAdapter"));
+                foreach (ManagementObject adapter in adapterSearcher.Get())
                 {
-                    if (ip["MACAddress"] != null && !string.IsNullOrWhiteSpace(ip["MACAddress"].ToString()))
+                    if (adapter["MACAddress"] != null && !string.IsNullOrWhiteSpace(adapter["MACAddress"].ToString()))
                     {
                         if (string.IsNullOrEmpty(mac))
                         {
-                            mac = ip["MACAddress"].ToString();
+                            mac = adapter["MACAddress"].ToString();
                         }
 
-                        if (ip["Description"] != null)
+                        if (adapter["Description"] != null)
                         {
-                            if (ip["Description"].ToString().Contains("PCI"))
+                            if (adapter["Description"].ToString().Contains("PCI"))
                             {
                                 if (string.IsNullOrEmpty(etMac))
                                 {
-                                    etMac = ip["MACAddress"].ToString();
+                                    etMac = adapter["MACAddress"].ToString();
                                 }
                             }
-                            else if (ip["Description"].ToString().Contains("Wireless"))
+                            else if (adapter["Description"].ToString().Contains("Wireless"))
                             {
                                 if (string.IsNullOrEmpty(wifiMac))
                                 {
-                                    wifiMac = ip["MACAddress"].ToString();
+                                    wifiMac = adapter["MACAddress"].ToString();
                                 }
                             }
                         }
@@ -104,7 +104,7 @@ namespace Evdevex.WenApi
                 mac = wifiMac,
                 wiredMac,
                 beginTime,
-                endTime = endTime,
+                endTime,
                 runTime,
                 reportType
             });

@@ -11,12 +11,12 @@ namespace Evdevex.WenApi
 
         public string BaseAddress { get; private set; }
 
-        public Global _global { get; private set; }
+        public Global Global { get; private set; }
 
         public WebApiClient(Global info)
         {
-            _global = info;
-            BaseAddress = _global.ServerAddress;
+            Global = info;
+            BaseAddress = Global.ServerAddress;
             _jsonClient = new JsonWebClient
             {
                 Credentials = System.Net.CredentialCache.DefaultCredentials,
