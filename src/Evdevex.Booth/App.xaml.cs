@@ -24,7 +24,7 @@ namespace Evdevex.Booth
             ratio = ScreenHelper.GetScalingRatio();
             double height = System.Windows.SystemParameters.PrimaryScreenHeight * ratio;
             SplashScreen splashScreen = null;
-            if (AutoStart.GetLanguage() == (int)LanguegeType.zh)
+            if (AutoStart.GetLanguage() == (int)LanguageType.zh)
             {
                 if (height > 1080)
                 {

@@ -699,21 +699,21 @@ namespace Evdevex.Booth
             }
         }
 
-        private void Languege_InitList(object sender, EventArgs e)
+        private void Language_InitList(object sender, EventArgs e)
         {
             if (sender is not ListBox listBox)
                 return;
             var list = new List<Tuple<string, string>>();
-            foreach (LanguegeType type in Enum.GetValues(typeof(LanguegeType)))
+            foreach (LanguageType type in Enum.GetValues(typeof(LanguageType)))
             {
-                list.Add(new Tuple<string, string>(type.ToString(), LanguageHelper.GetLanguegeName(type)));
+                list.Add(new Tuple<string, string>(type.ToString(), LanguageHelper.GetLanguageName(type)));
             }
             listBox.ItemsSource = list;
 
             listBox.SelectedValue = list.FirstOrDefault(x => x.Item1 == LanguageHelper.Instance.Language) ?? list.First();
         }
 
-        private void Languege_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        private void Language_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (sender is not ListBox listBox || listBox.SelectedValue is not Tuple<string, string> item || LanguageHelper.Instance.Language == item.Item1)
                 return;

@@ -38,8 +38,8 @@ namespace Evdevex.Language
                 {
                     if (regKey != null)
                     {
-                        var languegeValue = regKey.GetValue(valueName) as string;
-                        if (languegeValue != null && int.TryParse(languegeValue, out int vv)) { return vv; }
+                        var languageValue = regKey.GetValue(valueName) as string;
+                        if (languageValue != null && int.TryParse(languageValue, out int vv)) { return vv; }
                     }
                 }
             }

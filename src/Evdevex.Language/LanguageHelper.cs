@@ -6,7 +6,7 @@ using System.Windows.Threading;
 
 namespace Evdevex.Language
 {
-    public enum LanguegeType
+    public enum LanguageType
     {
         zh, en, ru, es, hi
     }
@@ -14,7 +14,7 @@ namespace Evdevex.Language
     {
         private static LanguageHelper _instance;
 
-        public string Language { get; private set; } = LanguegeType.zh.ToString();
+        public string Language { get; private set; } = LanguageType.zh.ToString();
         public Action<string> LanguageChanged;
         public static LanguageHelper Instance
         {
@@ -29,8 +29,8 @@ namespace Evdevex.Language
         }
         public void Init()
         {
-            Language = ((LanguegeType)AutoStart.GetLanguage()).ToString();
-            if (!Object.Equals(Language, LanguegeType.zh.ToString()))
+            Language = ((LanguageType)AutoStart.GetLanguage()).ToString();
+            if (!Object.Equals(Language, LanguageType.zh.ToString()))
             {
 
                 SetLanguage(Language);
@@ -43,9 +43,9 @@ namespace Evdevex.Language
             {
                 try
                 {
-                    if (Enum.TryParse(typeof(LanguegeType), language, out var l))
+                    if (Enum.TryParse(typeof(LanguageType), language, out var l))
                     {
-                        AutoStart.SetLanguage((int)((LanguegeType)l));
+                        AutoStart.SetLanguage((int)((LanguageType)l));
                     }
                     var dict = new ResourceDictionary { Source = new Uri($"pack://application:,,,/Evdevex.Language;component/Language_" + language + ".xaml") };
                     var sources = Application.Current.Resources.MergedDictionaries;
@@ -81,19 +81,19 @@ namespace Evdevex.Language
             return Application.Current.TryFindResource(key) as string;
         }
 
-        public static string GetLanguegeName(LanguegeType type)
+        public static string GetLanguageName(LanguageType type)
         {
             switch (type)
             {
-                case LanguegeType.zh:
+                case LanguageType.zh:
                     return "中文简体";
-                case LanguegeType.en:
+                case LanguageType.en:
                     return "English";
-                case LanguegeType.ru:
+                case LanguageType.ru:
                     return "Русский";
-                case LanguegeType.es:
+                case LanguageType.es:
                     return "Español";
-                case LanguegeType.hi:
+                case LanguageType.hi:
                     return "हिंदी";
                 default: return null;
             }
