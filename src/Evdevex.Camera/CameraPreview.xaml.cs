@@ -87,7 +87,7 @@ namespace Evdevex.Camera
 
         private static void OnCurrentDeviceChange(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            if ((d as CameraPreview) is CameraPreview camera)
+            if (d is CameraPreview camera)
             {
                 camera.OccupationPanel.Visibility = Visibility.Collapsed;
                 camera.IsEvdevexDevice = CaptureHelper.IsEvdevexDevice((e.NewValue as VideoDevice)?.DeviceId);
@@ -200,7 +200,7 @@ namespace Evdevex.Camera
         {
             try
             {
-                if ((d as CameraPreview) is CameraPreview camera)
+                if (d is CameraPreview camera)
                 {
                     camera.OccupationPanel.Visibility = Visibility.Collapsed;
 
@@ -255,7 +255,7 @@ namespace Evdevex.Camera
 
         private static void OnPaperSizeChange(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            if ((d as CameraPreview) is CameraPreview camera)
+            if (d is CameraPreview camera)
             {
                 if (camera.Helper != null)
                 {
@@ -407,44 +407,44 @@ namespace Evdevex.Camera
         /// <summary>
         /// 摄像头对比度
         /// </summary>
-        public static readonly DependencyProperty ConstrastProperty =
-            DependencyProperty.Register("Constrast", typeof(int), typeof(CameraPreview), new PropertyMetadata(0));
+        public static readonly DependencyProperty ContrastProperty =
+            DependencyProperty.Register("Contrast", typeof(int), typeof(CameraPreview), new PropertyMetadata(0));
 
         /// <summary>
         /// 摄像头对比度
         /// </summary>
-        public int Constrast
+        public int Contrast
         {
-            get { return (int)GetValue(ConstrastProperty); }
-            set { SetValue(ConstrastProperty, value); }
+            get { return (int)GetValue(ContrastProperty); }
+            set { SetValue(ContrastProperty, value); }
         }
         /// <summary>
         /// 摄像头对比度最大值
         /// </summary>
-        public static readonly DependencyProperty MaxConstrastProperty =
-         DependencyProperty.Register("MaxConstrast", typeof(int), typeof(CameraPreview), new PropertyMetadata(64));
+        public static readonly DependencyProperty MaxContrastProperty =
+         DependencyProperty.Register("MaxContrast", typeof(int), typeof(CameraPreview), new PropertyMetadata(64));
 
         /// <summary>
         /// 摄像头对比度最大值
         /// </summary>
-        public int MaxConstrast
+        public int MaxContrast
         {
-            get { return (int)GetValue(MaxConstrastProperty); }
-            set { SetValue(MaxConstrastProperty, value); }
+            get { return (int)GetValue(MaxContrastProperty); }
+            set { SetValue(MaxContrastProperty, value); }
         }
         /// <summary>
         /// 摄像头对比度最小值
         /// </summary>
-        public static readonly DependencyProperty MinConstrastProperty =
-         DependencyProperty.Register("MinConstrast", typeof(int), typeof(CameraPreview), new PropertyMetadata(0));
+        public static readonly DependencyProperty MinContrastProperty =
+         DependencyProperty.Register("MinContrast", typeof(int), typeof(CameraPreview), new PropertyMetadata(0));
 
         /// <summary>
         /// 摄像头对比度最小值
         /// </summary>
-        public int MinConstrast
+        public int MinContrast
         {
-            get { return (int)GetValue(MinConstrastProperty); }
-            set { SetValue(MinConstrastProperty, value); }
+            get { return (int)GetValue(MinContrastProperty); }
+            set { SetValue(MinContrastProperty, value); }
         }
 
         /// <summary>
@@ -553,12 +553,12 @@ namespace Evdevex.Camera
         /// <summary>
         /// 画笔颜色
         /// </summary>
-        public static readonly DependencyProperty InkColorDistanceProperty =
+        public static readonly DependencyProperty InkColorProperty =
             DependencyProperty.Register("InkColor", typeof(System.Windows.Media.Color), typeof(CameraPreview), new PropertyMetadata(Colors.Red, OnInkColorChange));
 
         private static void OnInkColorChange(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            if ((d as CameraPreview) is CameraPreview camera)
+            if (d is CameraPreview camera)
             {
                 if (e.NewValue is System.Windows.Media.Color color)
                 {
@@ -572,18 +572,18 @@ namespace Evdevex.Camera
         /// </summary>
         public System.Windows.Media.Color InkColor
         {
-            get { return (System.Windows.Media.Color)GetValue(InkColorDistanceProperty); }
-            set { SetValue(InkColorDistanceProperty, value); }
+            get { return (System.Windows.Media.Color)GetValue(InkColorProperty); }
+            set { SetValue(InkColorProperty, value); }
         }
         /// <summary>
         /// 画笔大小
         /// </summary>
-        public static readonly DependencyProperty InkSizeDistanceProperty =
+        public static readonly DependencyProperty InkSizeProperty =
             DependencyProperty.Register("InkSize", typeof(double), typeof(CameraPreview), new PropertyMetadata(5.0, OnInkSizeChange));
 
         private static void OnInkSizeChange(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            if ((d as CameraPreview) is CameraPreview camera)
+            if (d is CameraPreview camera)
             {
                 if (e.NewValue is double value)
                 {
@@ -598,8 +598,8 @@ namespace Evdevex.Camera
         /// </summary>
         public double InkSize
         {
-            get { return (double)GetValue(InkSizeDistanceProperty); }
-            set { SetValue(InkSizeDistanceProperty, value); }
+            get { return (double)GetValue(InkSizeProperty); }
+            set { SetValue(InkSizeProperty, value); }
         }
 
         public Action<bool> IsLockedChanged { get; set; }
@@ -607,12 +607,12 @@ namespace Evdevex.Camera
         /// 是否需要触发前的滤镜
         /// </summary>
         public static readonly DependencyProperty IsLockedProperty =
-         DependencyProperty.Register("IsLocked", typeof(bool), typeof(CameraPreview), new PropertyMetadata(false, OnIsLockdeChange));
+         DependencyProperty.Register("IsLocked", typeof(bool), typeof(CameraPreview), new PropertyMetadata(false, OnIsLockedChange));
 
-        private static void OnIsLockdeChange(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        private static void OnIsLockedChange(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
 
-            if ((d as CameraPreview) is CameraPreview camera)
+            if (d is CameraPreview camera)
             {
                 if (e.NewValue is bool value)
                 {
@@ -643,7 +643,7 @@ namespace Evdevex.Camera
 
         private static void TrapezoidChange(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            if ((d as CameraPreview) is CameraPreview camera)
+            if (d is CameraPreview camera)
             {
                 if (e.NewValue is int value)
                 {
@@ -679,7 +679,7 @@ namespace Evdevex.Camera
 
         private static void OnIsFramingChange(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            if ((d as CameraPreview) is CameraPreview camera)
+            if (d is CameraPreview camera)
             {
                 if (e.NewValue is bool value)
                 {
@@ -720,9 +720,9 @@ namespace Evdevex.Camera
 
         private static void OnFillLightLevelChange(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            if ((d as CameraPreview) is CameraPreview camera)
+            if (d is CameraPreview camera)
             {
-                camera.ContrilFillLight();
+                camera.ControlFillLight();
 
             }
 
@@ -1467,7 +1467,7 @@ namespace Evdevex.Camera
                     await this.Helper.Create(deviceId);
                     if (IsEvdevexDevice)
                     {
-                        ContrilFillLight();
+                        ControlFillLight();
                     }
                     if (CurrentDevice != null && !string.IsNullOrEmpty(CurrentDevice.PID))
                     {
@@ -1499,7 +1499,7 @@ namespace Evdevex.Camera
                     }
                     LoadResolutions();
                     LoadCapabilities(true);
-                    ContrilFillLight();
+                    ControlFillLight();
                 }
                 catch (Exception ex)
                 {
@@ -1530,7 +1530,7 @@ namespace Evdevex.Camera
                 {
                     if (this.CurrentDevice?.IsWireless == true)
                     {
-                        VSKY.LastVSKY?.SetRelution(resolution.Desc);
+                        VSKY.LastVSKY?.SetResolution(resolution.Desc);
                         if (this.CurrentDevice.Wlan.SsidName.Length > 3 && this.CurrentDevice.Wlan.SsidName.Substring(0, 3) == "BH-")
                         {
                             var hwnd = new WindowInteropHelper(Application.Current.MainWindow).Handle;
@@ -1600,7 +1600,6 @@ namespace Evdevex.Camera
                 case "ColorTemperature":
                     this.Helper.Capture.VideoDeviceController.Hue.TrySetValue(CameraSetting.ColorTemperature);
                     break;
-                case "Constrast":
                 case "Contrast":
                     this.Helper.Capture.VideoDeviceController.Contrast.TrySetValue(CameraSetting.Contrast);
                     break;
@@ -2012,7 +2011,7 @@ namespace Evdevex.Camera
 
         #region 补光灯
 
-        private async void ContrilFillLight()
+        private async void ControlFillLight()
         {
             if (CurrentDevice == null || string.IsNullOrEmpty(CurrentDevice.DeviceId))
             {

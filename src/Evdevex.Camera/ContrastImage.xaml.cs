@@ -21,16 +21,16 @@ namespace Evdevex.Camera
     /// </summary>
     public partial class ContrastImage : UserControl
     {
-        public static readonly DependencyProperty InkColorDistanceProperty = DependencyProperty.Register("InkColor", typeof(Color), typeof(ContrastImage), new PropertyMetadata(Colors.Red, OnInkColorChange));
-        public Color InkColor { get => (Color)GetValue(InkColorDistanceProperty); set => SetValue(InkColorDistanceProperty, value); }
+        public static readonly DependencyProperty InkColorProperty = DependencyProperty.Register("InkColor", typeof(Color), typeof(ContrastImage), new PropertyMetadata(Colors.Red, OnInkColorChange));
+        public Color InkColor { get => (Color)GetValue(InkColorProperty); set => SetValue(InkColorProperty, value); }
         private static void OnInkColorChange(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             if (d is ContrastImage con && e.NewValue is Color toValue)
                 con.ink.DefaultDrawingAttributes.Color = toValue;
         }
 
-        public static readonly DependencyProperty InkSizeDistanceProperty = DependencyProperty.Register("InkSize", typeof(double), typeof(ContrastImage), new PropertyMetadata((double)5, OnInkSizeChange));
-        public double InkSize { get => (double)GetValue(InkSizeDistanceProperty); set => SetValue(InkSizeDistanceProperty, value); }
+        public static readonly DependencyProperty InkSizeProperty = DependencyProperty.Register("InkSize", typeof(double), typeof(ContrastImage), new PropertyMetadata((double)5, OnInkSizeChange));
+        public double InkSize { get => (double)GetValue(InkSizeProperty); set => SetValue(InkSizeProperty, value); }
         private static void OnInkSizeChange(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             if (d is ContrastImage con && e.NewValue is double toValue)
@@ -45,7 +45,7 @@ namespace Evdevex.Camera
         private static void OnPhotoChange(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             if (d is not ContrastImage con) return;
-            con.isStrokeVaild = false;
+            con.isStrokeValid = false;
             con.Contrast.Source = null;
             con.ink.Strokes.Clear();
             con.Scale.ScaleX = 1;
@@ -62,10 +62,10 @@ namespace Evdevex.Camera
                 }
                 con.InitStrokes();
             }
-            con.isStrokeVaild = true;
+            con.isStrokeValid = true;
         }
 
-        private bool isStrokeVaild = true;
+        private bool isStrokeValid = true;
         private DateTime lastChange = DateTime.MinValue;
         public ContrastImage()
         {
@@ -98,11 +98,11 @@ namespace Evdevex.Camera
 
         private void Strokes_StrokesChanged(object sender, StrokeCollectionChangedEventArgs e)
         {
-            if (Photo == null || !isStrokeVaild) return;
+            if (Photo == null || !isStrokeValid) return;
             Photo.Stroke = ink.Strokes.Clone();
             Photo.InkSize = new System.Windows.Size(ink.ActualWidth, ink.ActualHeight);
             lastChange = DateTime.Now;
-            UpdateTnumLater();
+            UpdateThumLater();
         }
 
         private void ContrastImage_SizeChanged(object sender, SizeChangedEventArgs e)
@@ -337,11 +337,11 @@ namespace Evdevex.Camera
         private void Ink_StrokeCollected(object sender, InkCanvasStrokeCollectedEventArgs e)
         {
         }
-        private bool isUpdateTnumLater;
-        private async void UpdateTnumLater()
+        private bool isUpdateThumLater;
+        private async void UpdateThumLater()
         {
-            if (isUpdateTnumLater) return;
-            isUpdateTnumLater = true;
+            if (isUpdateThumLater) return;
+            isUpdateThumLater = true;
             await Task.Run(async () =>
             {
                 while (true)
@@ -351,7 +351,7 @@ namespace Evdevex.Camera
                     await Task.Delay(20);
                 }
             });
-            isUpdateTnumLater = false;
+            isUpdateThumLater = false;
             UpdateThum();
         }
         private void UpdateThum()

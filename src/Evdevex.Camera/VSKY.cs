@@ -32,7 +32,7 @@ namespace Evdevex.Camera
         private IntPtr _pCamera = IntPtr.Zero;
 
         private bool _isReading = false;
-        private bool _isGetRelution = false;
+        private bool _isGetResolution = false;
         private bool _isDispose = false;
 
         //启动预览接口,需要传入移动端建立的wifi热点的IP地址,也就是上方参数:SERVER_IP
@@ -71,14 +71,14 @@ namespace Evdevex.Camera
             Init();
         }
 
-        public VSKY(CameraPreview camera, Action<List<CameraSize>> relutionBack, Action<bool> action)
+        public VSKY(CameraPreview camera, Action<List<CameraSize>> resolutionBack, Action<bool> action)
         {
             Init();
             CameraView = camera;
             InitSuccess = action;
-            if (relutionBack != null)
+            if (resolutionBack != null)
             {
-                GetRelution(relutionBack);
+                GetResolution(resolutionBack);
             }
         }
 
@@ -129,7 +129,7 @@ namespace Evdevex.Camera
 
         private System.Timers.Timer _timer { get; set; }
         private TimeSpan _last { get; set; }
-        public void Start(string relution)
+        public void Start(string resolution)
         {
             _timer = new System.Timers.Timer();
             _timer.Interval = 2000;
@@ -137,7 +137,7 @@ namespace Evdevex.Camera
             _timer.Enabled = true;
             _timer.Elapsed += _timer_Elapsed;
 
-            SetRelution(relution);
+            SetResolution(resolution);
             //当前设备为无线设备时才连接
             if (CameraView?.CurrentDevice != null && CameraView.CurrentDevice.IsWireless)
             {
@@ -164,7 +164,7 @@ namespace Evdevex.Camera
                 Task.Run(async () =>
                 {
                     Valid = false;
-                    while (_isReading || _isGetRelution)
+                    while (_isReading || _isGetResolution)
                     {
                         await Task.Delay(50);
                     }
@@ -275,11 +275,11 @@ namespace Evdevex.Camera
             }
         }
 
-        public void GetRelution(Action<List<CameraSize>> back)
+        public void GetResolution(Action<List<CameraSize>> back)
         {
             Task.Run(() =>
             {
-                _isGetRelution = true;
+                _isGetResolution = true;
                 while (Valid)
                 {
                     IntPtr param = ML_SendGetResolution(SERVER_IP);
@@ -292,37 +292,37 @@ namespace Evdevex.Camera
                         CONFIG_PARAMS config = (CONFIG_PARAMS)Marshal.PtrToStructure(param, typeof(CONFIG_PARAMS));
                         if (config.count > 0)
                         {
-                            List<CameraSize> relutions = new List<CameraSize>();
+                            List<CameraSize> resolutions = new List<CameraSize>();
                             for (int i = 0; i < config.count; i++)
                             {
-                                relutions.Add(new CameraSize
+                                resolutions.Add(new CameraSize
                                 {
                                     Size = $"{config.item[i].width}x{config.item[i].height}",
                                     IsSelected = i == 0
                                 });
                             }
-                            back.Invoke(relutions);
+                            back.Invoke(resolutions);
                         }
                         break;
                     }
                 }
-                _isGetRelution = false;
+                _isGetResolution = false;
             });
         }
 
-        public void SetRelution(string relution)
+        public void SetResolution(string resolution)
         {
-            if (string.IsNullOrEmpty(relution))
+            if (string.IsNullOrEmpty(resolution))
             {
                 return;
             }
-            int index = relution.IndexOf('x');
+            int index = resolution.IndexOf('x');
             if (index < 0)
             {
                 return;
             }
-            int width = Convert.ToInt32(relution.Substring(0, index));
-            int height = Convert.ToInt32(relution.Substring(index + 1));
+            int width = Convert.ToInt32(resolution.Substring(0, index));
+            int height = Convert.ToInt32(resolution.Substring(index + 1));
             ML_SendSetResolution(SERVER_IP, width, height);
         }
 
@@ -358,7 +358,7 @@ namespace Evdevex.Camera
             Task.Run(async () =>
             {
                 Valid = false;
-                while (_isReading || _isGetRelution)
+                while (_isReading || _isGetResolution)
                 {
                     await Task.Delay(50);
                 }
@@ -389,7 +389,7 @@ namespace Evdevex.Camera
         private async Task ShowConnect()
         {
             Valid = false;
-            while (_isReading || _isGetRelution)
+            while (_isReading || _isGetResolution)
             {
                 await Task.Delay(50);
             }
@@ -405,7 +405,7 @@ namespace Evdevex.Camera
         private async Task CloseConnect()
         {
             Valid = false;
-            while (_isReading || _isGetRelution)
+            while (_isReading || _isGetResolution)
             {
                 await Task.Delay(50);
             }

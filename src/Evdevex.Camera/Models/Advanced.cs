@@ -5,7 +5,7 @@ namespace Evdevex.Camera.Models
     public class Advanced
     {
         [JsonProperty("constrast")]
-        public int? Constrast { get; set; }
+        public int? Contrast { get; set; }
         [JsonProperty("saturation")]
         public int? Saturation { get; set; }
         [JsonProperty("brightness")]
