@@ -71,7 +71,7 @@ namespace Evdevex.Booth
                 StartUpTime = DateTime.Now;
 
                 Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-                PreviewCameraAngel();
+                PreviewCameraAngle();
             }
             catch (Exception ex)
             {
@@ -114,7 +114,7 @@ namespace Evdevex.Booth
         }
 
         #region Private
-        private void PreviewCameraAngel()
+        private void PreviewCameraAngle()
         {
             var iniPath = INIManager.CurrentProcessIniPath();
             if (string.IsNullOrEmpty(INIManager.ReadIniData("Rotate", "vid_1bcf&pid_2289", string.Empty, iniPath)))

@@ -560,7 +560,7 @@ public partial class EvdevexRestoreDialog : Window, INotifyPropertyChanged
     }
 
 
-    private string RelaseAndGetHandleExePath()
+    private string ReleaseAndGetHandleExePath()
     {
         FileInfo fi = new FileInfo(AppDomain.CurrentDomain.BaseDirectory + "handle.exe");
         if (!File.Exists(fi.FullName))
