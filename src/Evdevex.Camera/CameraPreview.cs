@@ -1325,10 +1325,10 @@ namespace Evdevex.Camera
 
                         if (!string.IsNullOrEmpty(this.currentCamera) && !string.IsNullOrEmpty(this.currentResolution) && this.currentCamera.Equals(this.CurrentDevice.DeviceId))
                         {
-                            var lastReslution = ResolutionList.FirstOrDefault(x => x.Desc.Equals(this.currentResolution));
-                            if (lastReslution != null)
+                            var lastResolution = ResolutionList.FirstOrDefault(x => x.Desc.Equals(this.currentResolution));
+                            if (lastResolution != null)
                             {
-                                CurrentResolution = lastReslution;
+                                CurrentResolution = lastResolution;
                             }
                             else
                             {
@@ -1486,8 +1486,8 @@ namespace Evdevex.Camera
                     this.FrameSource.Visibility = Visibility.Visible;
 
                     var currProcess = Process.GetCurrentProcess();
-                    var processs = Process.GetProcessesByName(currProcess.ProcessName);
-                    foreach (var process in processs)
+                    var processes = Process.GetProcessesByName(currProcess.ProcessName);
+                    foreach (var process in processes)
                     {
                         if (process.Id != currProcess.Id)
                         {
