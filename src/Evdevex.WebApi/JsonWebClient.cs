@@ -337,14 +337,14 @@ namespace Evdevex.WenApi
                     stream.Write(fileHeader, 0, fileHeader.Length);
                     int c = 0;
 
-                    double totlalSize = fileToUpload.Length;
+                    double totalSize = fileToUpload.Length;
                     int currentSize = 0;
                     fileToUpload.Seek(0, SeekOrigin.Begin);
                     while ((c = fileToUpload.Read(buffer, 0, 4096)) > 0)
                     {
                         stream.Write(buffer, 0, c);
                         currentSize += c;
-                        if (UploadProgress != null) UploadProgress.BeginInvoke(currentSize / totlalSize, null, null);
+                        if (UploadProgress != null) UploadProgress.BeginInvoke(currentSize / totalSize, null, null);
                     }
                     stream.Write(crlfBytes, 0, crlfBytes.Length);
                     stream.Write(endBoundaryBytes, 0, endBoundaryBytes.Length);
