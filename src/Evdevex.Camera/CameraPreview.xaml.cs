@@ -945,10 +945,10 @@ namespace Evdevex.Camera
                 currentCamera ??= ConfigurationManager.AppSettings["currentCamera"];
                 if (!string.IsNullOrEmpty(currentCamera))
                 {
-                    var deivce = this.DeviceList.FirstOrDefault(x => x.DeviceId.Equals(currentCamera));
-                    if (deivce != null)
+                    var device = this.DeviceList.FirstOrDefault(x => x.DeviceId.Equals(currentCamera));
+                    if (device != null)
                     {
-                        firstCamera = deivce;
+                        firstCamera = device;
                     }
                 }
                 else
@@ -1220,7 +1220,7 @@ namespace Evdevex.Camera
                     mediaCapture.Dispose();
                     if (this.CurrentDevice?.DeviceId.ToLower() == id)
                     {
-                        var fourThr = ResolutionList.OrderByDescending(x => x.Width).FirstOrDefault(x => Is4b3(x.Width, x.Height) && x.Width <= 2048);
+                        var fourThree = ResolutionList.OrderByDescending(x => x.Width).FirstOrDefault(x => Is4b3(x.Width, x.Height) && x.Width <= 2048);
                         var nineSixteen = ResolutionList.OrderByDescending(x => x.Width).FirstOrDefault(x => Is16b9(x.Width, x.Height) && x.Width <= 2048);
                         var item1920 = ResolutionList.FirstOrDefault(x => x.Width == 1920) ?? ResolutionList.OrderBy(x => x.Width).FirstOrDefault();
                         if (!IsEvdevexDevice)
@@ -1231,16 +1231,16 @@ namespace Evdevex.Camera
                                 if (Is4b3(item.Width, item.Height))
                                 {
                                     item.FormatsName = item.Desc;
-                                    item.Width = fourThr == null? nineSixteen.Width : fourThr.Width;
-                                    item.Height = fourThr == null ? nineSixteen.Height : fourThr.Height;
-                                    item.FPS = fourThr == null ? nineSixteen.FPS : fourThr.FPS;
+                                    item.Width = fourThree == null? nineSixteen.Width : fourThree.Width;
+                                    item.Height = fourThree == null ? nineSixteen.Height : fourThree.Height;
+                                    item.FPS = fourThree == null ? nineSixteen.FPS : fourThree.FPS;
                                 }
                                 else if (Is16b9(item.Width, item.Height))
                                 {
                                     item.FormatsName = item.Desc;
-                                    item.Width = nineSixteen == null ? fourThr.Width : nineSixteen.Width;
-                                    item.Height = nineSixteen == null ? fourThr.Height : nineSixteen.Height;
-                                    item.FPS = nineSixteen == null ? fourThr.FPS : nineSixteen.FPS;
+                                    item.Width = nineSixteen == null ? fourThree.Width : nineSixteen.Width;
+                                    item.Height = nineSixteen == null ? fourThree.Height : nineSixteen.Height;
+                                    item.FPS = nineSixteen == null ? fourThree.FPS : nineSixteen.FPS;
                                 }
                                 else
                                 {
@@ -1255,10 +1255,10 @@ namespace Evdevex.Camera
                         {
                             if (!ResolutionList.Any(x => x.Desc == "8000x6000"))
                             {
-                                var res = new Resolution(fourThr == null? nineSixteen.Width : fourThr.Width, fourThr == null ? nineSixteen.Height : fourThr.Height)
+                                var res = new Resolution(fourThree == null? nineSixteen.Width : fourThree.Width, fourThree == null ? nineSixteen.Height : fourThree.Height)
                                 {
                                     FormatsName = "8000x6000",
-                                    FPS = fourThr == null ? nineSixteen.FPS : fourThr.FPS
+                                    FPS = fourThree == null ? nineSixteen.FPS : fourThree.FPS
                                 };
                                 ResolutionList.Insert(0, res);
                             }
@@ -1270,20 +1270,20 @@ namespace Evdevex.Camera
                             {
                                 if (Is4b3(4160, 3120))
                                 {
-                                    var res = new Resolution(fourThr == null ? nineSixteen.Width : fourThr.Width, fourThr == null ? nineSixteen.Height : fourThr.Height)
+                                    var res = new Resolution(fourThree == null ? nineSixteen.Width : fourThree.Width, fourThree == null ? nineSixteen.Height : fourThree.Height)
                                     {
                                         FormatsName = "4160x3120",
-                                        FPS = fourThr == null ? nineSixteen.FPS : fourThr.FPS
+                                        FPS = fourThree == null ? nineSixteen.FPS : fourThree.FPS
                                     };
                                     ResolutionList.Insert(0, res);
 
                                 }
                                 else if (Is16b9(4160, 3120))
                                 {
-                                    var res = new Resolution(nineSixteen == null ? fourThr.Width :nineSixteen.Width, nineSixteen == null ? fourThr.Height : nineSixteen.Height)
+                                    var res = new Resolution(nineSixteen == null ? fourThree.Width :nineSixteen.Width, nineSixteen == null ? fourThree.Height : nineSixteen.Height)
                                     {
                                         FormatsName = "4160x3120",
-                                        FPS = nineSixteen == null ? fourThr.FPS : nineSixteen.FPS
+                                        FPS = nineSixteen == null ? fourThree.FPS : nineSixteen.FPS
                                     };
                                     ResolutionList.Insert(0, res);
                                 }
@@ -1292,20 +1292,20 @@ namespace Evdevex.Camera
                             {
                                 if (Is4b3(4896, 3672))
                                 {
-                                    var res = new Resolution(fourThr == null ? nineSixteen.Width : fourThr.Width, fourThr == null ? nineSixteen.Height : fourThr.Height)
+                                    var res = new Resolution(fourThree == null ? nineSixteen.Width : fourThree.Width, fourThree == null ? nineSixteen.Height : fourThree.Height)
                                     {
                                         FormatsName = "4896x3672",
-                                        FPS = fourThr == null ? nineSixteen.FPS : fourThr.FPS
+                                        FPS = fourThree == null ? nineSixteen.FPS : fourThree.FPS
                                     };
                                     ResolutionList.Insert(0, res);
 
                                 }
                                 else if (Is16b9(4896, 3672))
                                 {
-                                    var res = new Resolution(nineSixteen == null ? fourThr.Width :nineSixteen.Width, nineSixteen == null ? fourThr.Height : nineSixteen.Height)
+                                    var res = new Resolution(nineSixteen == null ? fourThree.Width :nineSixteen.Width, nineSixteen == null ? fourThree.Height : nineSixteen.Height)
                                     {
                                         FormatsName = "4896x3672",
-                                        FPS = nineSixteen == null ? fourThr.FPS : nineSixteen.FPS
+                                        FPS = nineSixteen == null ? fourThree.FPS : nineSixteen.FPS
                                     };
                                     ResolutionList.Insert(0, res);
                                 }
@@ -1341,13 +1341,13 @@ namespace Evdevex.Camera
                         }
                         else
                         {
-                            if (fourThr == null && nineSixteen == null)
+                            if (fourThree == null && nineSixteen == null)
                             {
                                 CurrentResolution = ResolutionList.FirstOrDefault();
                             }
                             else
                             {
-                                CurrentResolution = nineSixteen == null ? fourThr : nineSixteen;
+                                CurrentResolution = nineSixteen == null ? fourThree : nineSixteen;
                             }
                         }
                         if (CurrentResolution != null)
@@ -1813,8 +1813,6 @@ namespace Evdevex.Camera
                               try
                               {
                                   var scale = Math.Min(285d / frameOut.Width, 160d / frameOut.Height);
-                                  var fww = frameOut.Width;
-                                  var fhh = frameOut.Height;
                                   Cv2.Resize(frameOut, resize, new OpenCvSharp.Size(frameOut.Width * scale, frameOut.Height * scale), 0, 0, InterpolationFlags.Linear);
                                   BitmapSource bmp = BitmapSourceConverter.ToBitmapSource(resize);
                                   bmp.Freeze();
@@ -2318,9 +2316,9 @@ namespace Evdevex.Camera
                     return;
                 }
                 var tempScaleX = Scale.ScaleX + d;
-                var tempscaleY = Scale.ScaleY + d;
+                var tempScaleY = Scale.ScaleY + d;
                 Scale.ScaleX = tempScaleX < 0.3 ? 0.3 : tempScaleX;
-                Scale.ScaleY = tempscaleY < 0.3 ? 0.3 : tempscaleY;
+                Scale.ScaleY = tempScaleY < 0.3 ? 0.3 : tempScaleY;
             }
             finally
             {
@@ -2346,9 +2344,9 @@ namespace Evdevex.Camera
             {
 
                 var tempScaleX = scale.X + d;
-                var tempscaleY = scale.Y + d;
+                var tempScaleY = scale.Y + d;
                 scale.X = tempScaleX < 0.3 ? 0.3 : tempScaleX;
-                scale.Y = tempscaleY < 0.3 ? 0.3 : tempscaleY;
+                scale.Y = tempScaleY < 0.3 ? 0.3 : tempScaleY;
             }
             finally
             {

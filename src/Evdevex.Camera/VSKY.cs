@@ -226,12 +226,12 @@ namespace Evdevex.Camera
 
         private System.Drawing.Bitmap GetImage(byte[] buf, int frameLen)
         {
-            var bmpStream2 = new MemoryStream(buf, 0, frameLen);
+            var bmpStream = new MemoryStream(buf, 0, frameLen);
             //复制出图像，绘制时不再依赖已关闭的流和被下一帧覆盖的缓冲区
-            using var image = System.Drawing.Image.FromStream(bmpStream2);
+            using var image = System.Drawing.Image.FromStream(bmpStream);
             var bmp = new System.Drawing.Bitmap(image);
-            bmpStream2.Dispose();
-            bmpStream2.Close();
+            bmpStream.Dispose();
+            bmpStream.Close();
             return bmp;
         }
 
