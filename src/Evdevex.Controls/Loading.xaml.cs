@@ -21,7 +21,7 @@ public partial class Loading : UserControl
     private void Path_Initialized(object sender, EventArgs e)
     {
         Timer = new System.Timers.Timer() { Interval = 44 };
-        Timer.Elapsed += Timer_Elapsed;
+        Timer.Elapsed += (o, args) => { lock (Timer) Timer_Elapsed(o, args); };
         Timer.AutoReset = true;
         Timer.Enabled = true;
     }
@@ -214,7 +214,7 @@ public partial class Loading : UserControl
 
     private void UserControl_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
     {
-        if (Visibility == Visibility.Visible)
+        if (IsVisible)
         {
             ell0.Center = new Point(21, 40);
             ell1.Center = new Point(43, 40);

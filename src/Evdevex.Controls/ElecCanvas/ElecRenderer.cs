@@ -213,7 +213,7 @@ internal class ElecRenderer : DynamicRenderer
         Strokes.TryRemove(id, out _);
         _ = Ink.Dispatcher.InvokeAsync(() =>
         {
-            if (Ink.InkMode == ElecInkMode.Erase)
+            if (Ink.InkMode == ElecInkMode.Erase || EraseId != null)
             {
                 if (EraseId != null && id == EraseId)
                 {
