@@ -60,6 +60,7 @@ public partial class EvdevexRestoreDialog : Window, INotifyPropertyChanged
     private List<RestoreItem> list;
     private bool isChecking;
     private bool isRestoring;
+    private int runId;
     private Storyboard board;
     private static bool imageError { get; set; }
 
@@ -306,7 +307,7 @@ public partial class EvdevexRestoreDialog : Window, INotifyPropertyChanged
                                     for (int i = 0; i < 20; i++)
                                     {
                                         await Task.Delay(100);
-                                        item.Progress = 10 * (i + 1);
+                                        item.Progress = 5 * (i + 1);
                                     }
                                 });
                             }
@@ -401,6 +402,7 @@ public partial class EvdevexRestoreDialog : Window, INotifyPropertyChanged
         }
 
         isChecking = true;
+        var id = ++runId;
 
         btn.Uid = "cancel";
         img.Uid = "1";
@@ -411,14 +413,14 @@ public partial class EvdevexRestoreDialog : Window, INotifyPropertyChanged
 
         foreach (var item in list)
         {
-            if (!isChecking)
+            if (!isChecking || id != runId)
             {
                 break;
             }
             await Check(item);
         }
 
-        if (!isChecking)
+        if (!isChecking || id != runId)
         {
             return;
         }
@@ -450,12 +452,13 @@ public partial class EvdevexRestoreDialog : Window, INotifyPropertyChanged
         }
 
         isRestoring = true;
+        var id = ++runId;
 
         btn.Uid = "cancel";
         img.Uid = "3";
         foreach (var item in list)
         {
-            if (!isRestoring)
+            if (!isRestoring || id != runId)
             {
                 return;
             }
@@ -463,7 +466,7 @@ public partial class EvdevexRestoreDialog : Window, INotifyPropertyChanged
             await Restore(item);
         }
 
-        if (!isRestoring)
+        if (!isRestoring || id != runId)
         {
             return;
         }

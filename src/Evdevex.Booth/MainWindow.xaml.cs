@@ -65,6 +65,7 @@ namespace Evdevex.Booth
         protected override void OnDeactivated(EventArgs e)
         {
             CloseAllPopup(null);
+            base.OnDeactivated(e);
         }
 
         protected override void OnInitialized(EventArgs e)
@@ -246,8 +247,9 @@ namespace Evdevex.Booth
             {
                 if (string.IsNullOrEmpty(StaticApp.Instance.CpuName))
                 {
-                    var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Processor");
-                    foreach (ManagementObject queryObj in searcher.Get())
+                    using var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Processor");
+                    using var results = searcher.Get();
+                    foreach (ManagementObject queryObj in results)
                     {
                         StaticApp.Instance.CpuName = queryObj["Name"].ToString();
                     }

@@ -958,7 +958,7 @@ namespace Evdevex.Booth.ViewModels
             {
                 foreach (var file in ofd.FileNames)
                 {
-                    var tmp = Path.ChangeExtension(Path.GetTempFileName(), Path.GetExtension(file));
+                    var tmp = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + Path.GetExtension(file));
                     File.Copy(file, tmp);
 
                     var thum = tmp.ToThumbnail(250, 160);
@@ -1303,7 +1303,7 @@ namespace Evdevex.Booth.ViewModels
             OnChangeSaveImageState(null);
         }
 
-        public void OnSaveImage()
+        public async void OnSaveImage()
         {
             if (PlanSaveImageCount <= 0)
             {
@@ -1328,7 +1328,7 @@ namespace Evdevex.Booth.ViewModels
             {
                 string[] ExnNames = new string[] { ".png", ".jpg", ".bmp", ".tif" };
                 var ext = ExnNames[sfd.FilterIndex - 1];
-                Task.Run(() =>
+                await Task.Run(() =>
                 {
                     if (items.Count == 1)
                     {
@@ -1359,13 +1359,13 @@ namespace Evdevex.Booth.ViewModels
             }
         }
 
-        public void SaveImage()
+        public async void SaveImage()
         {
             if (PhotoList.Count() <= 0)
             {
                 return;
             }
-            var photo = PhotoList.Last();
+            var photo = PhotoList.First();
             SaveFileDialog sfd = new SaveFileDialog()
             {
                 InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
@@ -1377,7 +1377,7 @@ namespace Evdevex.Booth.ViewModels
             {
                 string[] ExnNames = new string[] { ".png", ".jpg", ".bmp", ".tif" };
                 var ext = ExnNames[sfd.FilterIndex - 1];
-                Task.Run(() =>
+                await Task.Run(() =>
                 {
                     // 原图
                     SaveImage(photo.Path, sfd.FileName);
@@ -1414,7 +1414,13 @@ namespace Evdevex.Booth.ViewModels
                 }
                 using (var img = Image.FromFile(source))
                 {
-                    img.Save(target);
+                    img.Save(target, Path.GetExtension(target).ToLower() switch
+                    {
+                        ".jpg" => System.Drawing.Imaging.ImageFormat.Jpeg,
+                        ".bmp" => System.Drawing.Imaging.ImageFormat.Bmp,
+                        ".tif" => System.Drawing.Imaging.ImageFormat.Tiff,
+                        _ => System.Drawing.Imaging.ImageFormat.Png
+                    });
                     img.Dispose();
                 }
             }
@@ -1422,9 +1428,10 @@ namespace Evdevex.Booth.ViewModels
 
         private void OnShare()
         {
+            var photos = PhotoList.Where(x => x.IsMultiple).ToList();
             Task.Run(() =>
             {
-                string tmp = Path.ChangeExtension(Path.GetTempFileName(), ".jpeg");
+                string tmp = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".jpeg");
                 try
                 {
                     QRCodeProgressValue = 0;
@@ -1433,7 +1440,7 @@ namespace Evdevex.Booth.ViewModels
                     ShowQRCode = 1;
 
                     var isOk = false;
-                    double ll = PhotoList.Count(x => x.IsMultiple);
+                    double ll = photos.Count;
                     Task.Run(async () =>
                     {
                         Random r = new Random();
@@ -1468,7 +1475,7 @@ namespace Evdevex.Booth.ViewModels
                     });
                     int maxHeight = 0;
                     int maxWidth = 0;
-                    foreach (var item in PhotoList.Where(x => x.IsMultiple))
+                    foreach (var item in photos)
                     {
                         using (var ms = new MemoryStream(File.ReadAllBytes(item.Path)))
                         {
@@ -1493,7 +1500,7 @@ namespace Evdevex.Booth.ViewModels
                         using (Graphics graphic = Graphics.FromImage(output))
                         {
                             int startY = 0;
-                            foreach (var item in PhotoList.Where(x => x.IsMultiple))
+                            foreach (var item in photos)
                             {
                                 using (var ms = new MemoryStream(File.ReadAllBytes(item.Path)))
                                 {
@@ -1574,8 +1581,9 @@ namespace Evdevex.Booth.ViewModels
             {
                 if (string.IsNullOrEmpty(StaticApp.Instance.CpuName))
                 {
-                    ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Processor");
-                    foreach (ManagementObject share in searcher.Get())
+                    using ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Processor");
+                    using var results = searcher.Get();
+                    foreach (ManagementObject share in results)
                     {
                         StaticApp.Instance.CpuName = share["Name"].ToString();
                     }
@@ -2231,7 +2239,7 @@ namespace Evdevex.Booth.ViewModels
             var dlg = new OpenFileDialog()
             {
                 RestoreDirectory = true,
-                Filter = "*.ppt|*.pptx"
+                Filter = "*.ppt;*.pptx|*.ppt;*.pptx"
             };
             if (dlg.ShowDialog() == true)
             {
@@ -2538,7 +2546,7 @@ namespace Evdevex.Booth.ViewModels
 
                         if (View.Camera.CurrentDevice == null || !View.Camera.DeviceList.Any(x => x.DeviceId == View.Camera.CurrentDevice.DeviceId))
                         {
-                            View.Camera.CurrentDevice = View.Camera.DeviceList.First();
+                            View.Camera.CurrentDevice = View.Camera.DeviceList.FirstOrDefault();
                         }
 
                         for (int i = 1; i <= View.Camera.DeviceList.Count; i++)

@@ -105,7 +105,7 @@ namespace Evdevex.Booth.Resources.Languages
         {
             if(_csResourceDic == null)
             {
-                _csResourceDic = new ResourceDictionary { Source = new Uri($"pack://application:,,,/Evdevex.Booth;component/Resources/Languages/Language_cs_{this.Language}.xaml", UriKind.Absolute) };
+                _csResourceDic = new ResourceDictionary { Source = new Uri($"pack://application:,,,/Evdevex.Booth;component/Resources/Languages/Language_cs_{(this.Language == "zh" ? "zh" : "en")}.xaml", UriKind.Absolute) };
             }
             if(_csResourceDic == null)
             {
