@@ -30,6 +30,10 @@ namespace Evdevex.Language
         public void Init()
         {
             Language = ((LanguageType)AutoStart.GetLanguage()).ToString();
+            if (!Enum.IsDefined(typeof(LanguageType), Language))
+            {
+                Language = LanguageType.zh.ToString();
+            }
             if (!Object.Equals(Language, LanguageType.zh.ToString()))
             {
 
@@ -43,23 +47,24 @@ namespace Evdevex.Language
             {
                 try
                 {
-                    if (Enum.TryParse(typeof(LanguageType), language, out var l))
-                    {
-                        AutoStart.SetLanguage((int)((LanguageType)l));
-                    }
                     var dict = new ResourceDictionary { Source = new Uri($"pack://application:,,,/Evdevex.Language;component/Language_" + language + ".xaml") };
                     var sources = Application.Current.Resources.MergedDictionaries;
                     var langs = (from p in sources where p.Source != null && p.Source.Segments.Length > 0 && p.Source.Segments[(p.Source.Segments.Length) - 1].StartsWith("Language_") select p).ToList();
                     Language = language;
-                    LanguageChanged?.Invoke(language);
                     foreach (var lang in langs)
                     {
                         sources.Remove(lang);
                     }
                     sources.Add(dict);
+                    LanguageChanged?.Invoke(language);
+                    if (Enum.TryParse(typeof(LanguageType), language, out var l))
+                    {
+                        AutoStart.SetLanguage((int)((LanguageType)l));
+                    }
                 }
                 catch
                 {
+                    throw;
                 }
             }
             else
