@@ -26,11 +26,12 @@ namespace Evdevex.WenApi
                 string softNum = version.ToString();
 
                 string selectAllSql = "select * from {0}";
-                ManagementObjectSearcher osSearcher = new ManagementObjectSearcher(string.Format(selectAllSql, "Win32_OperatingSystem"));
+                using ManagementObjectSearcher osSearcher = new ManagementObjectSearcher(string.Format(selectAllSql, "Win32_OperatingSystem"));
+                using var osItems = osSearcher.Get();
 
                 int osCode = 0;
                 string osNum = string.Empty;
-                foreach (var item in osSearcher.Get())
+                foreach (var item in osItems)
                 {
                     Version winVersion = new Version(item["Version"].ToString());
 
@@ -43,9 +44,11 @@ namespace Evdevex.WenApi
                 string etMac = string.Empty;
                 string wifiMac = string.Empty;
 
-                ManagementObjectSearcher adapterSearcher = new ManagementObjectSearcher(string.Format(selectAllSql, "Win32_NetworkAdapter"));
-                foreach (ManagementObject adapter in adapterSearcher.Get())
+                using ManagementObjectSearcher adapterSearcher = new ManagementObjectSearcher(string.Format(selectAllSql, "Win32_NetworkAdapter"));
+                using var adapters = adapterSearcher.Get();
+                foreach (ManagementObject adapter in adapters)
                 {
+                    using var adapterObject = adapter;
                     if (adapter["MACAddress"] != null && !string.IsNullOrWhiteSpace(adapter["MACAddress"].ToString()))
                     {
                         if (string.IsNullOrEmpty(mac))

@@ -204,7 +204,7 @@ namespace Evdevex.WenApi
 
                     if (uploadFiles != null && uploadFiles.Length > 0)
                     {
-                        double totalSize = uploadFiles.Sum(p => p.Stream.Length);
+                        double totalSize = uploadFiles.Sum(p => p?.Stream.Length ?? 0);
                         double readSize = 0;
                         byte[] buffer = new byte[4096];
 
