@@ -1312,7 +1312,7 @@ namespace Evdevex.Camera
 
                         if (this.CurrentDevice.DeviceId.Contains("VID_1FF7&PID_0F63"))
                         {
-                            ResolutionList.Remove(ResolutionList.Last());
+                            ResolutionList.Remove(ResolutionList.LastOrDefault());
                         }
                         if (string.IsNullOrEmpty(this.currentCamera))
                         {
@@ -1333,7 +1333,7 @@ namespace Evdevex.Camera
                             else
                             {
                                 CurrentResolution =
-                                   ResolutionList.FirstOrDefault(x => x.Width > 3000 && x.Width < 3500) ??  ResolutionList.First();
+                                   ResolutionList.FirstOrDefault(x => x.Width > 3000 && x.Width < 3500) ??  ResolutionList.FirstOrDefault();
                             }
                         }
                         else
@@ -1654,7 +1654,7 @@ namespace Evdevex.Camera
 
         public void RestoreConstraints()
         {
-            if (this.CurrentDevice == null)
+            if (this.CurrentDevice == null || this.Helper == null)
             {
                 return;
             }
@@ -1721,7 +1721,7 @@ namespace Evdevex.Camera
                             System.IO.Directory.CreateDirectory(tempPath);
                         }
                         var photoPath = System.IO.Path.Combine(tempPath, DateTime.Now.ToString("ddHHmmss") + ".jpg");
-                        bitmap.Save(photoPath);
+                        bitmap.Save(photoPath, ImageFormat.Jpeg);
                         var bmp = new BitmapImage();
                         bmp.BeginInit();
                         bmp.DecodePixelWidth = Convert.ToInt32(bitmap.Width * Math.Min(285d / bitmap.Width, 160d / bitmap.Height));
@@ -1734,6 +1734,7 @@ namespace Evdevex.Camera
                     }
                     catch (Exception ex)
                     {
+                        LogHelper.Write(ex);
                     }
                 });
 
@@ -2051,8 +2052,13 @@ namespace Evdevex.Camera
                             }
                         }
                         videoProcAmp = null;
+                        Marshal.ReleaseComObject(source);
                         break;
                     }
+                }
+                foreach (var dsDevice in dsDevices)
+                {
+                    Marshal.ReleaseComObject(dsDevice.Mon);
                 }
             }
             catch (Exception ex)

@@ -73,7 +73,8 @@ namespace Evdevex.Camera
             SizeChanged += ContrastImage_SizeChanged;
             InitStrokes();
             Loaded += ContrastImage_Loaded;
-            Helper.CaptureHelper.UpdatePhotoThum += UpdateThum;
+            Loaded += (s, e) => { Helper.CaptureHelper.UpdatePhotoThum -= UpdateThum; Helper.CaptureHelper.UpdatePhotoThum += UpdateThum; };
+            Unloaded += (s, e) => Helper.CaptureHelper.UpdatePhotoThum -= UpdateThum;
         }
         private void ContrastImage_Loaded(object sender, RoutedEventArgs e)
         {
@@ -358,6 +359,7 @@ namespace Evdevex.Camera
         {
             if (Photo == null)
                 return;
+            var photo = Photo;
             Photo.Stroke = ink.Strokes.Clone();
             Photo.InkSize = new System.Windows.Size(ink.ActualWidth, ink.ActualHeight);
             if (ink.Strokes.Count == 0)
@@ -369,7 +371,7 @@ namespace Evdevex.Camera
                 {
                     var img = BitmapExtensions.ToThumbnail(path, 250, 160);
                     if (img == null) return;
-                    Dispatcher.InvokeAsync(() => Photo.Thum = img);
+                    Dispatcher.InvokeAsync(() => photo.Thum = img);
                 });
                 return;
             }
@@ -390,7 +392,7 @@ namespace Evdevex.Camera
                 {
                     var img = BitmapExtensions.ToThumbnail(path, 250, 160);
                     if (img == null) return;
-                    Dispatcher.InvokeAsync(() => Photo.Thum = img);
+                    Dispatcher.InvokeAsync(() => photo.Thum = img);
                 });
 
             }

@@ -250,6 +250,7 @@ namespace Evdevex.Camera
                             if (CameraView.CurrentDevice == null || !CameraView.CurrentDevice.IsWireless)
                             {
                                 Dispose();
+                                bmp.Dispose();
                                 return;
                             }
                         }
@@ -350,6 +351,7 @@ namespace Evdevex.Camera
             }
             _isDispose = true;
             Valid = false;
+            _timer?.Dispose();
 
             if (_pCamera == IntPtr.Zero)
             {

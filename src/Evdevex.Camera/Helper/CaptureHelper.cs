@@ -5,6 +5,7 @@ using OpenCvSharp;
 using OpenCvSharp.WpfExtensions;
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -142,12 +143,12 @@ public class CaptureHelper {
   /// <summary>
   /// 尝试预览
   /// </summary>
-  public void TryPreview(Resolution format, Action occupation) {
+  public async void TryPreview(Resolution format, Action occupation) {
     if (!CanInitReader) return;
     CanInitReader = false;
 
     try {
-      Preview(format, occupation);
+      await Preview(format, occupation);
     } catch { } finally {
       CanInitReader = true;
     }
@@ -156,7 +157,8 @@ public class CaptureHelper {
   /// <summary>
   /// 开启预览
   /// </summary>
-  async void Preview(Resolution info, Action occupation, bool canAgain = true) {
+  async Task Preview(Resolution info, Action occupation, bool canAgain = true) {
+    var retried = false;
     try {
       CurrentResolution = info;
 
@@ -190,7 +192,8 @@ public class CaptureHelper {
 
           Capture = capture;
           oldCapture?.Dispose();
-          Preview(info, occupation, false);
+          retried = true;
+          await Preview(info, occupation, false);
           return;
         }
 
@@ -231,7 +234,8 @@ public class CaptureHelper {
     } catch (Exception e) {
       LogHelper.Write(e.Message);
     } finally {
-      BeginPreviewCapture();
+      if (!retried)
+        BeginPreviewCapture();
     }
   }
 
@@ -374,6 +378,12 @@ public class CaptureHelper {
           if (FrameData == null || FrameData.Length != dataReader.UnconsumedBufferLength) {
             FrameData = new byte[dataReader.UnconsumedBufferLength];
 
+            if (FrameNV12 != null) {
+              Marshal.FreeHGlobal(FrameNV12.Data);
+              FrameNV12.Dispose();
+            }
+            FrameReSize?.Dispose();
+            FrameBgr?.Dispose();
             var unmanagedPointer = Marshal.AllocHGlobal(FrameData.Length);
             if (frameReference.Format.Subtype.ToUpper().Equals("NV12")) {
               FrameNV12 = Mat.FromPixelData((int)(FrameHeight * 3 / 2f), FrameWidth, MatType.CV_8U, unmanagedPointer);
@@ -525,7 +535,7 @@ public class CaptureHelper {
         var point = new Point2f[4];
         for (int i = 1; i <= 4; i++) {
           var str = resolution.Element($"Point{i}").Value.Split(',').Select(x => {
-            return float.Parse(x);
+            return float.Parse(x, CultureInfo.InvariantCulture);
           });
 
           point[i - 1].X = width * str.First();
@@ -533,7 +543,7 @@ public class CaptureHelper {
         }
 
         var resultSize = resolution.Element("ResultSize").Value.Split(',').Select(x => {
-          return float.Parse(x);
+          return float.Parse(x, CultureInfo.InvariantCulture);
         });
 
         var w = resultSize.First();
@@ -595,10 +605,12 @@ public class CaptureHelper {
           reader = Reader;
           Reader = null;
         }
+        Monitor.Exit(frameReader);
         await reader?.StopAsync();
         reader?.Dispose();
 
         if (FrameNV12 != null) {
+          Marshal.FreeHGlobal(FrameNV12.Data);
           FrameNV12.Dispose();
           FrameNV12 = null;
         }
@@ -649,11 +661,15 @@ public class CaptureHelper {
           }
 
           var CurrentLowLagCapture = await PreviewCapture.PrepareLowLagPhotoCaptureAsync(format);
-          var capturedPhoto = await CurrentLowLagCapture.CaptureAsync();
-          var softwareBitmap = capturedPhoto.Frame.SoftwareBitmap;
-
-          // 解锁 否则PrepareLowLagPhotoCaptureAsync会报错
-          await CurrentLowLagCapture.FinishAsync();
+          CapturedPhoto capturedPhoto;
+          try {
+            capturedPhoto = await CurrentLowLagCapture.CaptureAsync();
+          } finally {
+            // 解锁 否则PrepareLowLagPhotoCaptureAsync会报错
+            await CurrentLowLagCapture.FinishAsync();
+          }
+          using var capturedFrame = capturedPhoto.Frame;
+          using var softwareBitmap = capturedFrame.SoftwareBitmap;
 
           using (var buffer = softwareBitmap.LockBuffer(BitmapBufferAccessMode.Read)) {
             using (var reference = buffer.CreateReference()) {

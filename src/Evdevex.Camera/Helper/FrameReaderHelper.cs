@@ -46,6 +46,7 @@ namespace Evdevex.Camera.Helper
                 bitmap.CopyToBuffer(pixels.AsBuffer());
                 bmp.WritePixels(rect, pixels, stride, 0);
             }, DispatcherPriority.Render);
+            bitmap.Dispose();
         }
     }
 }

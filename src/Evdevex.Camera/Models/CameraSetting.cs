@@ -1,3 +1,4 @@
+using Evdevex.Helper;
 using System;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
@@ -258,8 +259,9 @@ namespace Evdevex.Camera.Models
                 EnableFocusDistance = mediaCapture.VideoDeviceController.Focus.Capabilities.Supported;
                 EnableAutoFocusDistance = mediaCapture.VideoDeviceController.Focus.Capabilities.AutoModeSupported;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                LogHelper.Write(ex);
             }
         }
 
@@ -334,8 +336,9 @@ namespace Evdevex.Camera.Models
                         break;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                LogHelper.Write(ex);
             }
         }
 
